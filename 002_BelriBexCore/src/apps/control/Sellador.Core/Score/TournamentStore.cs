@@ -1,0 +1,19 @@
+using System.Text.Json;
+using Microsoft.Data.Sqlite;
+
+namespace BelriBex.Core;
+
+/// <summary>
+/// Локальное хранилище турниров в SQLite.
+/// </summary>
+public sealed partial class TournamentStore : IDisposable
+{
+    private sealed record NmBracketRow(
+        string Id,
+        string TournamentId,
+        string DisciplineId,
+        string CategoryId,
+        string System,
+        System.Collections.Generic.IReadOnlyList<string> Order,
+        bool Active);
+}
