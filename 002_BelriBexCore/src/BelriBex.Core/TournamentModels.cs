@@ -24,4 +24,5 @@ public sealed class Match
     public int? WinnerToSlot { get; set; }
     public string? LoserToMatchId { get; set; } // loser drops into this match
     public int? LoserToSlot { get; set; }
+    public bool? CompletedAt => Score1 is not null && Score2 is not null ? true : null; // результат внесён
 }

@@ -7,7 +7,7 @@ public static class TournamentProgress
         if (matches.Count == 0) return false;
 
         if (format == "round_robin")
-            return matches.All(match => match.Stage == "group");
+            return matches.All(match => match.CompletedAt != null);
 
         if (format == "group_playoff")
         {

@@ -63,7 +63,7 @@ public sealed partial class TournamentStore : IDisposable
         command.ExecuteNonQuery();
     }
 
-    private Tournament RequireMas(string tournamentId, bool editable)
+    private Tournament RequireMas(string tournamentId, bool mayBeLocked)
     {
         var tournament = Get(tournamentId)
             ?? throw new ArgumentException("Турнир не найден");
@@ -71,7 +71,7 @@ public sealed partial class TournamentStore : IDisposable
         {
             throw new ArgumentException("Это не мас-рестлинг");
         }
-        if (editable && tournament.Status == "archived")
+        if (mayBeLocked && tournament.Status == "archived")
         {
             throw new ArgumentException("Соревнование завершено: изменения запрещены");
         }
@@ -420,7 +420,7 @@ public sealed partial class TournamentStore : IDisposable
 
     public void NmSetBoutSystem(string tournamentId, string system)
     {
-        RequireNm(tournamentId, editable: true);
+        RequireNm(tournamentId, writing: true);
         if (system != "double_ab" && system != "round_robin")
         {
             throw new ArgumentException("Неверный формат схваток");
@@ -471,7 +471,7 @@ public sealed partial class TournamentStore : IDisposable
 
     public void NmBuildBracket(string tournamentId, string disciplineId, string categoryId, bool rebuild)
     {
-        RequireNm(tournamentId, editable: true);
+        RequireNm(tournamentId, writing: true);
         lock (_gate)
         {
             var discipline = ReadNmDisciplines(tournamentId)

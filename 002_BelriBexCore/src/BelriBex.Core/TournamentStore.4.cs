@@ -311,14 +311,14 @@ VALUES ($id, $tournament, $discipline, $team, $category, $fio, NULL, NULL, NULL,
         }
     }
 
-    private Tournament RequireNm(string tournamentId, bool editable = false)
+    private Tournament RequireNm(string tournamentId, bool writing = false)
     {
         var tournament = Get(tournamentId) ?? throw new ArgumentException("Турнир не найден");
         if (!TournamentLabels.IsNmSport(tournament.Sport))
         {
             throw new ArgumentException("Это не регистрация участников");
         }
-        if (editable && tournament.Status == "archived")
+        if (writing && tournament.Status == "archived")
         {
             throw new ArgumentException("Соревнование завершено: изменения запрещены");
         }
