@@ -268,7 +268,7 @@ public static class BracketBuilder
             return new Slot();
         }
 
-        var takesLoser = participant.Contains("проиграв", StringComparison.Ordinal);
+        var takesLoser = participant.Contains("проиграв", StringComparison.OrdinalIgnoreCase);
 
         if (source.Match is not null)
         {
