@@ -70,11 +70,7 @@ public sealed partial class TournamentStore : IDisposable
             var resolved = ResolveNmStored(bracket, null);
             var bout = resolved.Bouts.FirstOrDefault(item => item.No == matchNo)
                 ?? throw new ArgumentException("Схватка не найдена");
-            if (bout.Status is not ("ready" or "done") || bout.P1Id is null || bout.P2Id is null)
-                throw new ArgumentException("Участники этой схватки ещё не определены");
-            if (winnerId is null || (winnerId != bout.P1Id && winnerId != bout.P2Id))
-                throw new ArgumentException("Победитель должен быть участником схватки");
-            MasWrestlingBracket.ValidateScore(score, winnerId, bout.P1Id, bout.P2Id);
+            RequireBoutResult(bout, winnerId, score);
             using var transaction = _connection.BeginTransaction();
             // A bout has one stored result. Changing the score replaces the old
             // result instead of accumulating two competing rows for the same pair.
