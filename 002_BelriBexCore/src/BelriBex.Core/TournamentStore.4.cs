@@ -72,11 +72,11 @@ WHERE tournament_id = $id AND score_mode = 'distance';
         IReadOnlyList<NmParticipant> rows,
         NmCompetitionSettings settings)
     {
-        if (settings.RunningFinal && discipline.ScoreMode == "time")
-        {
-            return AthleticsScoring.RankFinal(rows, settings.Finalists);
-        }
-        return NationalMultiScoring.RankDiscipline(discipline.ScoreMode, rows);
+        // Места вида считаются внутри категории, как поле категории в личном и командном зачёте.
+        return rows.GroupBy(row => row.CategoryId).SelectMany(category => settings.RunningFinal && discipline.ScoreMode == "time"
+                ? AthleticsScoring.RankFinal(category.ToList(), settings.Finalists)
+                : NationalMultiScoring.RankDiscipline(discipline.ScoreMode, category.ToList()))
+            .ToDictionary(pair => pair.Key, pair => pair.Value);
     }
 
     private NmCompetitionSettings ReadNmSettings(string tournamentId)

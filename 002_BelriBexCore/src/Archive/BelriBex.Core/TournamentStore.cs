@@ -15,6 +15,8 @@ public sealed partial class TournamentStore : IDisposable
         if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
         _connection = new SqliteConnection($"Data Source={DatabasePath}");
         _connection.Open();
+        // Встроенный lower() SQLite меняет только латиницу; ФИО сравниваются без учёта регистра и кириллицей.
+        _connection.CreateFunction("lower", (string? value) => value?.ToLowerInvariant());
 
         using var command = _connection.CreateCommand();
         command.CommandText = """

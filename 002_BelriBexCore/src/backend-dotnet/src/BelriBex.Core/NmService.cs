@@ -324,6 +324,19 @@ public sealed partial class TournamentStore
         }
     }
 
+    /// <summary>
+    /// «Массово добавить»: каждая непустая строка текста — спортсмен, зарегистрированный в выбранных
+    /// видах, как в <see cref="NmRegisterAthlete"/>. ФИО проверяются все до первой записи.
+    /// </summary>
+    public IReadOnlyList<NmParticipant> NmBulkRegister(
+        string tournamentId, string text, string teamId, string categoryId, IReadOnlyList<string> disciplineIds)
+    {
+        var names = text.Split('\n').Where(line => line.Trim().Length > 0).Select(RequireFio).ToList();
+        if (names.Count == 0) throw new ArgumentException("Вставьте хотя бы одно ФИО");
+        lock (_gate)
+            return names.SelectMany(fio => NmRegisterAthlete(tournamentId, fio, teamId, categoryId, disciplineIds)).ToList();
+    }
+
     public void NmRemoveParticipant(string tournamentId, string participantId)
     {
         RequireNm(tournamentId, writing: true);
