@@ -87,18 +87,17 @@ public static class TournamentLabels
     public static bool IsSport(string code) => Sports.Any(item => item.Code == code);
     public static bool IsFormat(string code) => Formats.Any(item => item.Code == code);
 
-    public static bool IsFormatFor(string sport, string format)
+    public static bool IsFormatFor(string sport, string format) => FormatsFor(sport).Any(item => item.Code == format);
+
+    /// <summary>Форматы, доступные виду спорта.</summary>
+    public static IReadOnlyList<Choice> FormatsFor(string sport) => sport switch
     {
-        var list = sport switch
-        {
-            "mas_wrestling" => MasFormats,
-            "national_multi" => NationalMultiFormats,
-            "athletics" => AthleticsFormats,
-            "jumps" => JumpFormats,
-            _ => Formats
-        };
-        return list.Any(item => item.Code == format);
-    }
+        "mas_wrestling" => MasFormats,
+        "national_multi" => NationalMultiFormats,
+        "athletics" => AthleticsFormats,
+        "jumps" => JumpFormats,
+        _ => Formats
+    };
 
     private static string Find(IReadOnlyList<Choice> choices, string code)
     {
