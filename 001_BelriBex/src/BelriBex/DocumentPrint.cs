@@ -154,7 +154,7 @@ internal static class DocumentPrint
 
     private static Table EventsTable(Match match)
     {
-        var state = VolleyballBoardRules.Load(match.BoardState);
+        var state = VolleyballBoardRules.Load(match.BoardState, match.SetsData);
         var table = Grid(1);
         var body = new TableRowGroup();
         body.Rows.Add(Row(Cell("Тайм-ауты и замены", bold: true)));

@@ -145,7 +145,7 @@ public sealed class VolleyballBoardHotkeys
         return hotkeys;
     }
 
-    public IReadOnlyList<(string Label, string Key)> Rows() =>
+    public IReadOnlyList<(string Action, string Code)> Rows() =>
     [
         ("+1 слева", PlusLeft),
         ("−1 слева", MinusLeft),
