@@ -178,8 +178,8 @@ public partial class NationalMultiView : UserControl
             try
             {
                 string id = teams
-                    ? _store.NmCreateTeam(_tournament.Id, name)
-                    : _store.NmCreateCategory(_tournament.Id, name);
+                    ? _store.NmAddTeam(_tournament.Id, name).Id
+                    : _store.NmAddCategory(_tournament.Id, name).Id;
                 Refresh();
                 Items(box, Rows());
                 Select(box, id);
@@ -192,6 +192,44 @@ public partial class NationalMultiView : UserControl
         };
         Items(box, Rows());
         return box;
+
+        IEnumerable<(string Id, string Label)> Rows() =>
+            (teams
+                ? _store.NmTeams(_tournament.Id).Select(item => (item.Id, item.Name))
+                : _store.NmCategories(_tournament.Id).Select(item => (item.Id, item.Name)))
+            .Append(("__ADD__", teams ? "+ Новая команда…" : "+ Новая категория…"));
+    }
+
+    /// <summary>Выбор команды или категории: ComboBoxItem с id в Tag, SelectedValue — этот id.</summary>
+    private static void Items(System.Windows.Controls.ComboBox box, IEnumerable<(string Id, string Label)> rows)
+    {
+        box.SelectedValuePath = "Tag";
+        box.Items.Clear();
+        foreach (var (id, label) in rows)
+            box.Items.Add(new ComboBoxItem { Content = label, Tag = id });
+        // «+ Новая…» последней строкой не выбирается сама, иначе окно ввода открылось бы без спроса.
+        box.SelectedIndex = box.Items.Count > 1 ? 0 : -1;
+    }
+
+    /// <summary>Список каталога (команды, категории, виды): сами записи, показывается их Name.</summary>
+    private static void Items(ItemCollection items, IEnumerable<object> values)
+    {
+        items.Clear();
+        foreach (var value in values) items.Add(value);
+    }
+
+    private static void Select(System.Windows.Controls.ComboBox box, string id) =>
+        box.SelectedValue = id;
+
+    private bool NmCategoryMode;
+
+    private string? RenameModal(string title, string current)
+    {
+        TextBox box = Field(current);
+        StackPanel body = new StackPanel { MinWidth = 360.0 };
+        body.Children.Add(Label("Название"));
+        body.Children.Add(box);
+        return Modal(title, body, "Сохранить", cancel: true) ? box.Text.Trim() : null;
     }
 
     private void EnsureTeamCategoryPicks(
@@ -318,7 +356,7 @@ public partial class NationalMultiView : UserControl
                         }
                         Run(delegate
                         {
-                            store.NmDeleteCategory(tournament.Id, nmCategory.Id);
+                            store.NmRemoveCategory(tournament.Id, nmCategory.Id);
                             Rebuild();
                         });
                     }
@@ -334,7 +372,7 @@ public partial class NationalMultiView : UserControl
                     {
                         Run(delegate
                         {
-                            store.NmCreateTeam(tournament.Id, text);
+                            store.NmAddTeam(tournament.Id, text);
                             Rebuild();
                         });
                     }
@@ -366,7 +404,7 @@ public partial class NationalMultiView : UserControl
                         }
                         Run(delegate
                         {
-                            store.NmDeleteTeam(tournament.Id, item.Id);
+                            store.NmRemoveTeam(tournament.Id, item.Id);
                             Rebuild();
                         });
                     }
@@ -459,81 +497,11 @@ public partial class NationalMultiView : UserControl
         {
             return;
         }
-        TournamentStore store = _store;
-        Tournament tournament = _tournament;
         StackPanel root = new StackPanel
         {
             MinWidth = 640.0
         };
-
-        void Rebuild()
-        {
-            root.Children.Clear();
-            StackPanel toolbar = new StackPanel
-            {
-                Orientation = System.Windows.Controls.Orientation.Horizontal,
-                Margin = new Thickness(0.0, 0.0, 0.0, 12.0)
-            };
-            toolbar.Children.Add(Action("Добавить", delegate
-            {
-                string? text = AskName("Новая дисциплина", "Название");
-                if (text != null)
-                {
-                    Run(delegate
-                    {
-                        store.NmCreateDiscipline(tournament.Id, text, "total", 1);
-                        Rebuild();
-                    });
-                }
-            }, primary: true));
-            root.Children.Add(toolbar);
-            ListBox list = new ListBox
-            {
-                MinHeight = 300.0,
-                Style = Need("PathListBox")
-            };
-            Items(list.Items, store.NmDisciplines(tournament.Id));
-            root.Children.Add(list);
-            StackPanel editor = new StackPanel
-            {
-                Margin = new Thickness(0.0, 12.0, 0.0, 0.0)
-            };
-            root.Children.Add(editor);
-
-            void ShowEditor(NmDiscipline? discipline)
-            {
-                editor.Children.Clear();
-                if (discipline == null)
-                {
-                    return;
-                }
-                TextBox name = Field(discipline.Name);
-                ComboBox mode = ModeBox(discipline.ScoreMode);
-                TextBox decimals = NumberBox(discipline.Decimals.ToString());
-                editor.Children.Add(Row3("Название", name, "Подсчёт", mode, "Знаки", decimals));
-                editor.Children.Add(Action("Сохранить изменения", delegate
-                {
-                    Run(delegate
-                    {
-                        store.NmUpdateDiscipline(tournament.Id, discipline.Id, name.Text, SelectedId(mode), decimals.Text);
-                        Rebuild();
-                    });
-                }, primary: true));
-            }
-            list.SelectionChanged += delegate
-            {
-                ShowEditor(list.SelectedItem as NmDiscipline);
-            };
-            if (list.Items.Count > 0)
-            {
-                list.SelectedIndex = 0;
-            }
-            else
-            {
-                editor.Children.Add(Muted("Добавьте дисциплину, чтобы менять подсчёт и параметры."));
-            }
-        }
-        Rebuild();
+        RenderDisciplines(root);
         Modal("Виды программы", root, "Закрыть", cancel: false, wide: true);
         Refresh();
         _changed?.Invoke();

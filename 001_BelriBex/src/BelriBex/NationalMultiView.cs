@@ -222,16 +222,17 @@ public partial class NationalMultiView
         Run(() =>
         {
             var chosen = categoryBoxes.Where(box => box.IsChecked == true).Select(box => (string)box.Tag!).ToArray();
-            _store.SaveNmCompetitionSettings(_tournament.Id, new NmCompetitionSettingsInput
+            _store.NmSaveSettings(_tournament.Id, DateOnly.FromDateTime(date.SelectedDate ?? _tournament.Date.ToDateTime(TimeOnly.MinValue)), new NmCompetitionSettings
             {
                 Venue = venue.Text, JumpAttempts = jumps is null ? settings.JumpAttempts : ReadChoice(jumps, 3),
-                RunningFinal = finalEnabled?.IsChecked == true, Finalists = finalists is null ? null : ReadBox(finalists, 0, 0, 999),
-                MaxEntryDisciplines = ReadChoice(maxEntry, 0), TeamCategoryIds = chosen.Length == categories.Count ? null : chosen, TeamScoringCount = ReadBox(take, 0, 0, 99),
+                RunningFinal = finalEnabled?.IsChecked == true, Finalists = finalists is null ? settings.Finalists : ReadBox(finalists, settings.Finalists, 1, 99),
+                MaxEntryDisciplines = ReadChoice(maxEntry, 0), TeamCategoryIds = chosen.Length == categories.Count ? [] : chosen.ToList(), TeamScoringCount = ReadBox(take, 0, 0, 99),
                 PenaltyMode = penaltyOff.IsChecked == true ? "off" : penaltyFixed.IsChecked == true ? "fixed" : "field", PenaltyN = ReadBox(penaltyN, 1, 0, 999),
                 TeamScope = separate.IsChecked == true ? "separate" : "combined",
                 TeamScoringCounts = countBoxes.Where(item => int.TryParse(item.Value.Text.Trim(), out _)).ToDictionary(item => item.Key, item => ReadBox(item.Value, 0, 0, 99)).Where(item => item.Value > 0).ToDictionary(item => item.Key, item => item.Value),
-                PublicInfo = info.Text, Date = DateOnly.FromDateTime(date.SelectedDate ?? _tournament.Date.ToDateTime(TimeOnly.MinValue))
+                PublicInfo = info.Text
             });
+            Refresh();
         });
     }
 

@@ -250,17 +250,17 @@ public partial class NationalMultiView : UserControl
                         });
                         modeRow.Children.Add(MasWrestlingChrome.Segment("Вручную", "Сетка схваток", placeUi == "manual", delegate
                         {
-                            SetNmMode(discipline.Id, useBracket: false);
+                            SetNmMode(discipline.Id, bracket: false);
                         }, delegate
                         {
-                            SetNmMode(discipline.Id, useBracket: true);
+                            SetNmMode(discipline.Id, bracket: true);
                         }));
                         if (bracket != null && !_archived)
                         {
                             modeRow.Children.Add(Action("Очистить сетку", delegate
                             {
                                 ClearNmBracket(discipline.Id, placeUi);
-                            }, secondary: false, compact: true, outline: false, new Thickness(8.0, 0.0, 0.0, 0.0)));
+                            }, false, true, false, new Thickness(8.0, 0.0, 0.0, 0.0)));
                         }
 
                         header.Children.Add(modeRow);
@@ -419,7 +419,7 @@ public partial class NationalMultiView : UserControl
                 int col = 0;
                 AddCell(protocolGrid, row, col++, ProtoCell(row.ToString(), false, true));
                 AddCell(protocolGrid, row, col++, ProtoCell((item.DrawNo?.ToString()) ?? "", false, true));
-                AddCell(protocolGrid, row, col++, ProtoCell(item.Fio, topAligned: true, alignRight: false));
+                AddCell(protocolGrid, row, col++, ProtoCell(item.Fio, true, false));
                 AddCell(protocolGrid, row, col++, ProtoCell(item.TeamName, false, false));
                 if (isPlace)
                 {

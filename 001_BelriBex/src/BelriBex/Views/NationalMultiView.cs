@@ -143,7 +143,7 @@ public partial class NationalMultiView : UserControl
         if (!_archived)
             teamBar.Children.Add(Action("Рандом жеребьёвки", () => RandomDraw(people, athletes, drawScope, drawPerEvent), margin: new Thickness(0, 0, 8, 8)));
         if (!_archived)
-            teamBar.Children.Add(Action("Жеребьёвка по всем видам", () => RandomDraw(people, athletes, drawScope, drawPerEvent: true), margin: new Thickness(0, 0, 8, 8)));
+            teamBar.Children.Add(Action("Жеребьёвка по всем видам", () => RandomDraw(people, athletes, drawScope, perEvent: true), margin: new Thickness(0, 0, 8, 8)));
         if (!_archived)
             teamBar.Children.Add(Action("Жеребьёвка по школам", () => SchoolDraw(people, athletes, drawScope, drawPerEvent), margin: new Thickness(0, 0, 8, 8)));
         if (!_archived)

@@ -47,14 +47,15 @@ public partial class NationalMultiView
         panel.Children.Add(discHost);
 
         var checks = new Dictionary<string, CheckBox>();
-        catPick.SelectionChanged += (_, _) => FillDisciplineChecks(discHost, checks);
-        FillDisciplineChecks(discHost, checks);
+        catPick.SelectionChanged += (_, _) => FillDisciplineChecks(discHost, checks, SelectedId(catPick), null);
+        FillDisciplineChecks(discHost, checks, SelectedId(catPick), null);
 
-        if (!Modal("Новый участник", panel, "Зарегистрировать", requireValid: true)) return;
+        if (!Modal("Новый участник", panel, "Зарегистрировать", cancel: true)) return;
         Run(() =>
         {
             var selected = checks.Where(item => item.Value.IsChecked == true).Select(item => item.Key).ToList();
             _store.NmRegisterAthlete(_tournament!.Id, fio.Text, (string)teamPick.SelectedValue!, (string)catPick.SelectedValue!, selected);
+            Refresh();
         });
     }
 
@@ -77,14 +78,15 @@ public partial class NationalMultiView
         panel.Children.Add(new TextBlock { Text = "Виды для всех в списке (по выбранной категории)", FontWeight = FontWeights.Bold, Margin = new Thickness(0, 12, 0, 6) });
         panel.Children.Add(discHost);
         var checks = new Dictionary<string, CheckBox>();
-        catPick.SelectionChanged += (_, _) => FillDisciplineChecks(discHost, checks);
-        FillDisciplineChecks(discHost, checks);
+        catPick.SelectionChanged += (_, _) => FillDisciplineChecks(discHost, checks, SelectedId(catPick), null);
+        FillDisciplineChecks(discHost, checks, SelectedId(catPick), null);
 
-        if (!Modal("Массово добавить", panel, "Зарегистрировать список", requireValid: true, true)) return;
+        if (!Modal("Массово добавить", panel, "Зарегистрировать список", cancel: true, true)) return;
         Run(() =>
         {
             var selected = checks.Where(item => item.Value.IsChecked == true).Select(item => item.Key).ToList();
             _store.NmBulkRegister(_tournament!.Id, bulk.Text, (string)teamPick.SelectedValue!, (string)catPick.SelectedValue!, selected);
+            Refresh();
         });
     }
 
@@ -103,7 +105,7 @@ public partial class NationalMultiView
         var checks = new Dictionary<string, CheckBox>();
         FillDisciplineChecks(discHost, checks, athlete.CategoryId, selected);
 
-        if (!Modal("Изменить участника", panel, "Сохранить", requireValid: true)) return;
+        if (!Modal("Изменить участника", panel, "Сохранить", cancel: true)) return;
         Run(() =>
         {
             var next = checks.Where(item => item.Value.IsChecked == true).Select(item => item.Key).ToHashSet();
@@ -237,7 +239,7 @@ public partial class NationalMultiView
         }));
         panel.Children.Add(rows);
 
-        if (!Modal("Жеребьёвка по школам", panel, "Назначить", requireValid: true)) return;
+        if (!Modal("Жеребьёвка по школам", panel, "Назначить", cancel: true)) return;
         Run(() =>
         {
             var order = new System.Collections.Generic.Dictionary<string, int>(System.StringComparer.CurrentCultureIgnoreCase);
