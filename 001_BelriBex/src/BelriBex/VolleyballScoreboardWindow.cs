@@ -551,7 +551,7 @@ internal sealed class VolleyballScoreboardWindow : Window
     private Window Dialog(string title, double width, double height)
     {
         Window window = SiteDialog.Shell(this, title, width >= 600, false);
-        window.Width = width;
+        window.MinWidth = window.Width = width;
         window.Height = height;
         window.SizeToContent = SizeToContent.Manual;
         Border card = SiteDialog.Card();

@@ -331,7 +331,7 @@ public partial class NationalMultiView : UserControl
             List<NmParticipant> list = people.Where((NmParticipant item) => item.CategoryName == category).ToList();
             string categoryId = list[0].CategoryId;
             bool bracketActive = isPlace && _store.NmBracket(_tournament.Id, discipline.Id, categoryId)?.Active == true;
-            list = SortDisciplineRows(list, places, discipline.ScoreMode);
+            list = SortedParticipants(list, places);
             content.Children.Add(MasWrestlingChrome.CategoryBand(category));
             Grid protocolGrid = new Grid
             {

@@ -54,7 +54,8 @@ public partial class NationalMultiView
         Run(() =>
         {
             var selected = checks.Where(item => item.Value.IsChecked == true).Select(item => item.Key).ToList();
-            _store.NmRegisterAthlete(_tournament!.Id, fio.Text, (string)teamPick.SelectedValue!, (string)catPick.SelectedValue!, selected);
+            EnsureTeamCategoryPicks(teamPick, catPick, out var teamId, out var categoryId);
+            _store.NmRegisterAthlete(_tournament!.Id, fio.Text, teamId, categoryId, selected);
             Refresh();
         });
     }
@@ -85,7 +86,8 @@ public partial class NationalMultiView
         Run(() =>
         {
             var selected = checks.Where(item => item.Value.IsChecked == true).Select(item => item.Key).ToList();
-            _store.NmBulkRegister(_tournament!.Id, bulk.Text, (string)teamPick.SelectedValue!, (string)catPick.SelectedValue!, selected);
+            EnsureTeamCategoryPicks(teamPick, catPick, out var teamId, out var categoryId);
+            _store.NmBulkRegister(_tournament!.Id, bulk.Text, teamId, categoryId, selected);
             Refresh();
         });
     }
