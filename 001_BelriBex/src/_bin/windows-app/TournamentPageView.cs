@@ -86,6 +86,7 @@ public partial class TournamentPageView : UserControl
         var isAthleteSport = TournamentLabels.IsAthleteSport(tournament.Sport);
         TeamsCard.Visibility = isAthleteSport ? Visibility.Collapsed : Visibility.Visible;
         BracketCard.Visibility = isAthleteSport ? Visibility.Collapsed : Visibility.Visible;
+        SettingsButton.Visibility = isAthleteSport ? Visibility.Collapsed : Visibility.Visible;
         MasView.Visibility = isMasWrestling ? Visibility.Visible : Visibility.Collapsed;
         NmView.Visibility = isNmSport ? Visibility.Visible : Visibility.Collapsed;
         if (isMasWrestling)
@@ -387,11 +388,8 @@ public partial class TournamentPageView : UserControl
             return;
         }
 
-        var saved = VolleyballScoreboardWindow.Show(Window.GetWindow(this), _store, tournament, match, _archived);
-        if (saved)
-        {
-            Reload();
-        }
+        VolleyballScoreboardWindow.Show(Window.GetWindow(this), _store, tournament, match, _archived);
+        Reload();
     }
 
     private void OpenBoardSettings()
@@ -412,6 +410,20 @@ public partial class TournamentPageView : UserControl
             Owner = Window.GetWindow(this),
         };
         if (dialog.ShowDialog() == true)
+        {
+            Reload();
+        }
+    }
+
+    private void Settings_Click(object sender, RoutedEventArgs e)
+    {
+        if (_store is null || _tournamentId is null)
+        {
+            return;
+        }
+
+        var tournament = _store.Get(_tournamentId);
+        if (tournament is not null && TournamentSettingsWindow.Ask(Window.GetWindow(this), _store, tournament, _archived))
         {
             Reload();
         }
