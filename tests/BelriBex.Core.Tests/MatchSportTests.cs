@@ -86,6 +86,15 @@ public sealed class MatchSportTests : IDisposable
         }
         var seventeen = _temp.Create("basketball", "round_robin", teams: 17);
         Assert.Throws<ArgumentException>(() => Store.BuildBracket(seventeen.Id, null, null));
+
+        // Где ничья засчитывается, она приносит больше очков, чем поражение.
+        var level = _temp.Create("football", "round_robin", teams: 3);
+        Store.BuildBracket(level.Id, null, null);
+        var games = Store.ListMatches(level.Id);
+        Store.SaveScore(games[0].Id, 1, 1);
+        Store.SaveScore(games[1].Id, 2, 0);
+        var points = BracketBuilder.Standings("football", Store.Get(level.Id)!.Teams, Store.ListMatches(level.Id)).ToDictionary(row => row.TeamId, row => row.Points);
+        Assert.Equal((1, 0), (points[games[0].Team1Id!], points[games[1].Team2Id!]));
     }
 
     [Fact]
@@ -204,6 +213,8 @@ public sealed class MatchSportTests : IDisposable
         Assert.Throws<ArgumentException>(() => VolleyballBoardRules.Substitute(state, 2, "2", "7"));
         for (var left = 11; left > 0; left--) VolleyballBoardRules.Substitute(state, 2);
         Assert.Throws<ArgumentException>(() => VolleyballBoardRules.Substitute(state, 2));
+        Assert.Throws<ArgumentException>(() => VolleyballBoardRules.Substitute(state, 2, "7", "9"));
+        Assert.Equal("7", state.AwayLineup[0]);
 
         // Партия до 5 с разницей в 2: 4:4 → 6:4, автоматически новая партия.
         for (var point = 0; point < 4; point++) { VolleyballBoardRules.AddPoint(state, 1); VolleyballBoardRules.AddPoint(state, 2); }

@@ -156,6 +156,13 @@ public sealed class NationalMultiTests : IDisposable
         Assert.Equal(2 * (2 + 1) + 1 + (3 + 1) + 2 * (2 + 1), Team(second).Points); // поле вида в категории + N
         Store.NmSaveSettings(id, TempStore.Day, new NmCompetitionSettings { TeamCategoryIds = [girls] });
         Assert.Equal(girls, Store.NmTeamOverall(id).Single().CategoryId);
+
+        // Школу переименовали в название другой: два Аргунова в одном виде — одна карточка, зачёт считается.
+        Store.NmRegisterAthlete(id, "Аргунов", second, boys, [run]);
+        Store.NmRenameTeam(id, second, "школа 1");
+        Assert.Single(Store.NmIndividualOverall(id), row => row.Fio == "Аргунов");
+        Store.NmSetCategoryDisciplines(id, boys, false, [jump, count]);
+        Assert.DoesNotContain(Store.NmParticipants(id), person => person.DisciplineId == run && person.CategoryId == boys);
     }
 
     [Fact]
@@ -181,6 +188,8 @@ public sealed class NationalMultiTests : IDisposable
         Assert.Equal(new Dictionary<string, int> { ["А"] = 1, ["В"] = 2, ["Б"] = 3 }, Places(id, run));
         Store.NmSaveSettings(id, TempStore.Day, new NmCompetitionSettings());
         Assert.Equal(new Dictionary<string, int> { ["В"] = 1, ["Б"] = 2, ["А"] = 3 }, Places(id, run));
+
+        Assert.Empty(NmCompetitionSettings.Parse("""{"teamCategoryIds": null}""").TeamCategoryIds);
 
         var multi = Create("national_multi", "multi");
         Store.NmSaveSettings(multi, TempStore.Day, new NmCompetitionSettings { JumpAttempts = 1 });

@@ -507,8 +507,9 @@ public static class BracketBuilder
                 continue;
             }
 
-            rows[match.Team1Id].Add(match.Score1.Value, match.Score2.Value);
-            rows[match.Team2Id].Add(match.Score2.Value, match.Score1.Value);
+            var draws = AllowsDraw(sport, match.Stage);
+            rows[match.Team1Id].Add(match.Score1.Value, match.Score2.Value, draws);
+            rows[match.Team2Id].Add(match.Score2.Value, match.Score1.Value, draws);
         }
 
         return rows.Values
@@ -986,11 +987,12 @@ public static class BracketBuilder
         public int Scored { get; private set; }
         public int Conceded { get; private set; }
 
-        public void Add(int scored, int conceded)
+        // Где ничья засчитывается: победа 3, ничья 1, поражение 0; иначе победа 2, поражение 1.
+        public void Add(int scored, int conceded, bool draws)
         {
             Scored += scored;
             Conceded += conceded;
-            Points += scored > conceded ? 2 : 1;
+            Points += scored > conceded ? (draws ? 3 : 2) : scored == conceded ? 1 : (draws ? 0 : 1);
         }
     }
 }

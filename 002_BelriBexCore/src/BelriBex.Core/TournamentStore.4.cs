@@ -205,17 +205,17 @@ WHERE tournament_id = $tournament AND category_id = $category;
         foreach (var athlete in athletes)
         {
             var template = athlete.First();
-            var have = athlete.ToDictionary(
+            var have = athlete.DistinctBy(item => item.DisciplineId).ToDictionary(
                 item => item.DisciplineId,
                 item => item.Id,
                 StringComparer.Ordinal);
 
-            foreach (var extra in have.Where(item => !allowed.Contains(item.Key)).ToList())
+            foreach (var extra in athlete.Where(item => !allowed.Contains(item.DisciplineId)).ToList())
             {
                 using var delete = _connection.CreateCommand();
                 delete.Transaction = transaction;
                 delete.CommandText = "DELETE FROM nm_participants WHERE id = $id AND tournament_id = $tournament;";
-                delete.Parameters.AddWithValue("$id", extra.Value);
+                delete.Parameters.AddWithValue("$id", extra.Id);
                 delete.Parameters.AddWithValue("$tournament", tournamentId);
                 delete.ExecuteNonQuery();
                 removed++;

@@ -124,6 +124,7 @@ public sealed class NmCompetitionSettings
         settings.PenaltyMode = settings.PenaltyMode is "fixed" or "field" ? settings.PenaltyMode : "off";
         settings.PenaltyN = Math.Clamp(settings.PenaltyN, 0, 999);
         settings.TeamScope = settings.TeamScope == "separate" ? "separate" : "combined";
+        settings.TeamCategoryIds ??= new List<string>();
         settings.TeamCategoryIds = settings.TeamCategoryIds
             .Where(item => !string.IsNullOrWhiteSpace(item))
             .Select(item => item.Trim())

@@ -180,6 +180,8 @@ public static class VolleyballBoardRules
         var leaving = (outNumber ?? "").Trim();
         var entering = (inNumber ?? "").Trim();
         var lineup = Lineup(state, side);
+        if ((side == 1 ? state.HomeSubs : state.AwaySubs) <= 0)
+            throw new ArgumentException("Замены закончились");
         if (leaving.Length > 0 || entering.Length > 0)
         {
             if (leaving.Length == 0 || entering.Length == 0)

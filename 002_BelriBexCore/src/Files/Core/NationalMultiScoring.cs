@@ -163,7 +163,7 @@ public static class NationalMultiScoring
         foreach (var group in grouped)
         {
             var sample = group.First();
-            var byDiscipline = group.ToDictionary(item => item.DisciplineId, item => item);
+            var byDiscipline = group.DistinctBy(item => item.DisciplineId).ToDictionary(item => item.DisciplineId, item => item);
             var disciplinePlaces = new Dictionary<string, int?>();
             var sum = 0;
             var counted = 0;
