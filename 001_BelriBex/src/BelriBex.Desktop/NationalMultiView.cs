@@ -172,7 +172,7 @@ public partial class NationalMultiView : UserControl
             string? name = AskName(teams ? "Новая команда" : "Новая категория", "Название");
             if (name == null)
             {
-                box.SelectedIndex = 0;
+                box.SelectedIndex = box.Items.Count > 1 ? 0 : -1;
                 return;
             }
             try
@@ -187,7 +187,7 @@ public partial class NationalMultiView : UserControl
             catch (ArgumentException ex)
             {
                 ShowError(ex.Message);
-                box.SelectedIndex = 0;
+                box.SelectedIndex = box.Items.Count > 1 ? 0 : -1;
             }
         };
         Items(box, Rows());
@@ -655,10 +655,10 @@ public partial class NationalMultiView : UserControl
         return MasWrestlingChrome.Panel(title, body, note, aside);
     }
 
-    private static bool Modal(string title, UIElement body, string accept, bool cancel = true, bool wide = false)
+    private static bool Modal(string title, UIElement body, string accept, bool cancel = true, bool wide = false, Func<bool>? valid = null)
     {
         Window owner = WpfApplication.Current!.MainWindow;
-        return SiteDialog.Show(owner, title, body, accept, cancel, wide, null);
+        return SiteDialog.Show(owner, title, body, accept, cancel, wide, valid);
     }
 
     private TextBox NumberBox(string text = "")

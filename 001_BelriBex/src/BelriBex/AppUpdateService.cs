@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -88,12 +89,14 @@ internal static class AppUpdateService
         var total = response.Content.Headers.ContentLength ?? 0L;
         await using var input = await response.Content.ReadAsStreamAsync();
         await using var output = File.Create(path);
+        using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
 
         var buffer = new byte[64 * 1024];
         var copied = 0L;
         while (await input.ReadAsync(buffer) is > 0 and var read)
         {
             await output.WriteAsync(buffer.AsMemory(0, read));
+            hash.AppendData(buffer, 0, read);
             copied += read;
             if (total > 0) progress?.Report((int)Math.Clamp(copied * 100 / total, 0, 100));
         }
@@ -103,6 +106,11 @@ internal static class AppUpdateService
         if (copied < 1024 * 1024)
             throw new InvalidOperationException(
                 "Файл обновления слишком маленький. Проверьте, что в папке update лежит установщик.");
+
+        // Подменённый или чужой файл не запускается: его SHA-256 должна совпасть с суммой из version.json.
+        if (!string.Equals(Convert.ToHexString(hash.GetHashAndReset()), release.Sha256, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException(
+                "Файл обновления не совпал с контрольной суммой из version.json (sha256). Установка отменена.");
 
         progress?.Report(100);
         return path;

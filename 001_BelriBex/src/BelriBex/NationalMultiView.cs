@@ -215,9 +215,17 @@ public partial class NationalMultiView
         }
         if (categories.Count > 0) panel.Children.Add(allCategories);
         foreach (var row in categoryRows) panel.Children.Add(row);
+        var categoryError = new TextBlock { Foreground = Brush("#B91C1C"), FontWeight = FontWeights.Bold, TextWrapping = TextWrapping.Wrap };
+        panel.Children.Add(categoryError);
         var info = Field(settings.PublicInfo ?? ""); info.AcceptsReturn = true; info.TextWrapping = TextWrapping.Wrap; info.MinHeight = 64; info.IsReadOnly = _archived;
         panel.Children.Add(Label("Ещё")); panel.Children.Add(info);
-        if (!Modal("Настройки соревнования", panel, _archived ? "Закрыть" : "Сохранить сведения", !_archived, true)) return;
+        // Пустой список значит «все категории»: без единой галки настройки не сохраняются.
+        bool CategoriesPicked()
+        {
+            categoryError.Text = _archived || categoryBoxes.Count == 0 || categoryBoxes.Any(box => box.IsChecked == true) ? "" : "Отметьте хотя бы одну категорию командного зачёта";
+            return categoryError.Text.Length == 0;
+        }
+        if (!Modal("Настройки соревнования", panel, _archived ? "Закрыть" : "Сохранить сведения", !_archived, true, CategoriesPicked)) return;
         if (_archived) return;
         Run(() =>
         {

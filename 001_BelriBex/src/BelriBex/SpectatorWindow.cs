@@ -19,7 +19,7 @@ public static class SpectatorWindow
         }
         catch (System.Net.Sockets.SocketException error)
         {
-            MessageBox.Show(owner!, "Не удалось открыть страницу для зрителей: " + error.Message, Ui.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(owner ?? Application.Current.MainWindow, "Не удалось открыть страницу для зрителей: " + error.Message, Ui.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 

@@ -13,6 +13,7 @@ public partial class RosterWindow : Window
     private readonly ObservableCollection<RosterPlayer> _players = new();
     private string? _currentId;
     private bool _loading;
+    private RosterPlayer? _leftRow;
 
     public RosterWindow(TournamentStore store, Tournament tournament, bool locked)
     {
@@ -155,14 +156,16 @@ public partial class RosterWindow : Window
         }
     }
 
-    // Нажали галку «капитан» одного игрока — снимаем галки со всех остальных.
+    // Нажали галку «капитан» одного игрока — когда уходят из его строки, снимаем галки со всех остальных.
     private void PlayersGrid_CurrentCellChanged(object sender, EventArgs e)
     {
+        var current = _leftRow;
+        _leftRow = PlayersGrid.CurrentItem as RosterPlayer;
         if (_loading || !_players.Any(player => player.Captain))
         {
             return;
         }
-        if (PlayersGrid.CurrentItem is not RosterPlayer current || !current.Captain)
+        if (current is null || !current.Captain || !_players.Contains(current))
         {
             return;
         }

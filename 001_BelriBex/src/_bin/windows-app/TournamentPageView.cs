@@ -161,7 +161,7 @@ public partial class TournamentPageView : UserControl
         }
 
         var championId = BracketBuilder.ChampionId(matches);
-        if (championId is null && tournament.Format == "round_robin" && matches.All(match => match.Team1Id is not null && match.Team2Id is not null))
+        if (championId is null && tournament.Format == "round_robin" && matches.All(match => match.CompletedAt != null))
         {
             championId = BracketBuilder.Standings(tournament.Sport, tournament.Teams, matches).FirstOrDefault()?.TeamId;
         }

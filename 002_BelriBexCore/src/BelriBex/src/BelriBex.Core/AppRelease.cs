@@ -19,6 +19,9 @@ public sealed class AppRelease
     /// <summary>Комментарий к обновлению.</summary>
     public string? Notes { get; set; }
 
+    /// <summary>SHA-256 установщика (шестнадцатеричный): скачанный файл запускается, только если сумма совпала.</summary>
+    public string? Sha256 { get; set; }
+
     public static AppRelease? Parse(string json)
     {
         if (string.IsNullOrWhiteSpace(json))
@@ -38,6 +41,7 @@ public sealed class AppRelease
             release.File = string.IsNullOrWhiteSpace(release.File) ? "BelriBex-Setup.exe" : release.File.Trim();
             release.Url = string.IsNullOrWhiteSpace(release.Url) ? null : release.Url.Trim();
             release.Notes = string.IsNullOrWhiteSpace(release.Notes) ? null : release.Notes.Trim();
+            release.Sha256 = string.IsNullOrWhiteSpace(release.Sha256) ? null : release.Sha256.Trim();
             return release;
         }
         catch (JsonException)
