@@ -205,10 +205,7 @@ WHERE tournament_id = $tournament AND category_id = $category;
         foreach (var athlete in athletes)
         {
             var template = athlete.First();
-            var have = athlete.DistinctBy(item => item.DisciplineId).ToDictionary(
-                item => item.DisciplineId,
-                item => item.Id,
-                StringComparer.Ordinal);
+            var have = athlete.Select(item => item.DisciplineId).ToHashSet(StringComparer.Ordinal);
 
             foreach (var extra in athlete.Where(item => !allowed.Contains(item.DisciplineId)).ToList())
             {
@@ -221,7 +218,7 @@ WHERE tournament_id = $tournament AND category_id = $category;
                 removed++;
             }
 
-            foreach (var disciplineId in allowed.Where(id => !have.ContainsKey(id)))
+            foreach (var disciplineId in allowed.Where(id => !have.Contains(id)))
             {
                 using var insert = _connection.CreateCommand();
                 insert.Transaction = transaction;

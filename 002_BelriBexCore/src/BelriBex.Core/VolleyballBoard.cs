@@ -180,15 +180,14 @@ public static class VolleyballBoardRules
         var leaving = (outNumber ?? "").Trim();
         var entering = (inNumber ?? "").Trim();
         var lineup = Lineup(state, side);
-        if ((side == 1 ? state.HomeSubs : state.AwaySubs) <= 0)
-            throw new ArgumentException("Замены закончились");
+        var position = -1;
         if (leaving.Length > 0 || entering.Length > 0)
         {
             if (leaving.Length == 0 || entering.Length == 0)
                 throw new ArgumentException("Выберите, кого меняют и кто выходит");
             if (lineup.Count == 0)
                 throw new ArgumentException("Сначала укажите стартовый состав");
-            var position = lineup.FindIndex(number => string.Equals(
+            position = lineup.FindIndex(number => string.Equals(
                 number,
                 leaving,
                 StringComparison.OrdinalIgnoreCase));
@@ -201,7 +200,6 @@ public static class VolleyballBoardRules
             {
                 throw new ArgumentException("Этот номер уже на площадке");
             }
-            lineup[position] = entering;
         }
         if (side == 1)
         {
@@ -215,6 +213,9 @@ public static class VolleyballBoardRules
                 throw new ArgumentException("Замены закончились");
             state.AwaySubs--;
         }
+        // Состав меняется только после того, как замена засчитана.
+        if (position >= 0)
+            lineup[position] = entering;
         state.Calls.Add(Call(
             state,
             "sub",

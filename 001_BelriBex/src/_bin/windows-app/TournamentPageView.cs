@@ -161,7 +161,7 @@ public partial class TournamentPageView : UserControl
         }
 
         var championId = BracketBuilder.ChampionId(matches);
-        if (championId is null && tournament.Format == "round_robin" && matches.All(match => match.CompletedAt != null))
+        if (championId is null && tournament.Format == "round_robin" && TournamentProgress.IsComplete(tournament.Format, matches))
         {
             championId = BracketBuilder.Standings(tournament.Sport, tournament.Teams, matches).FirstOrDefault()?.TeamId;
         }
