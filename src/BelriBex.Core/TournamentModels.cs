@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace BelriBex.Core;
 
 public sealed class Match

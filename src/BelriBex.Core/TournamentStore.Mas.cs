@@ -158,7 +158,7 @@ public sealed partial class TournamentStore
             {
                 var places = ResolveStored(bracket, transaction: null!).Places;
                 var stored = ReadParticipants(tournamentId).ToDictionary(person => person.Id, person => person.Place);
-                if (bracket.Order.Any(id => (places.TryGetValue(id, out var place) ? place : (int?)null) != stored.GetValueOrDefault(id)))
+                if (bracket.Order.Any(id => (places.TryGetValue(id, out var place) ? place : null) != stored.GetValueOrDefault(id)))
                 {
                     using var transaction = _connection.BeginTransaction();
                     Refresh(transaction, bracket);

@@ -1,5 +1,4 @@
 using System.Data;
-using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 
@@ -453,7 +452,7 @@ public sealed partial class TournamentStore : IDisposable
                         && person.CategoryId == categoryId)
                     .ToDictionary(person => person.Id);
                 var drifted = bracket.Order.Any(id =>
-                    (int?)(resolved.Places.TryGetValue(id, out var place) ? place : null)
+                    (resolved.Places.TryGetValue(id, out var place) ? place : null)
                     != (stored.TryGetValue(id, out var person)
                         ? NationalMultiScoring.EnteredPlace(person.Attempt1)
                         : null));

@@ -1,4 +1,3 @@
-using System.Globalization;
 using Microsoft.Data.Sqlite;
 
 namespace BelriBex.Core;
@@ -349,12 +348,12 @@ public sealed partial class TournamentStore : IDisposable
             "UPDATE matches\n" +
             "SET team1_id = $team1, team2_id = $team2, score1 = $score1, score2 = $score2, winner_id = $winner, sets_data = $sets\n" +
             "WHERE id = $id;";
-        command.Parameters.AddWithValue("$team1", (object?)match.Team1Id ?? System.DBNull.Value);
-        command.Parameters.AddWithValue("$team2", (object?)match.Team2Id ?? System.DBNull.Value);
-        command.Parameters.AddWithValue("$score1", (object?)match.Score1 ?? System.DBNull.Value);
-        command.Parameters.AddWithValue("$score2", (object?)match.Score2 ?? System.DBNull.Value);
-        command.Parameters.AddWithValue("$winner", (object?)match.WinnerId ?? System.DBNull.Value);
-        command.Parameters.AddWithValue("$sets", (object?)match.SetsData ?? System.DBNull.Value);
+        command.Parameters.AddWithValue("$team1", (object?)match.Team1Id ?? DBNull.Value);
+        command.Parameters.AddWithValue("$team2", (object?)match.Team2Id ?? DBNull.Value);
+        command.Parameters.AddWithValue("$score1", (object?)match.Score1 ?? DBNull.Value);
+        command.Parameters.AddWithValue("$score2", (object?)match.Score2 ?? DBNull.Value);
+        command.Parameters.AddWithValue("$winner", (object?)match.WinnerId ?? DBNull.Value);
+        command.Parameters.AddWithValue("$sets", (object?)match.SetsData ?? DBNull.Value);
         command.Parameters.AddWithValue("$id", match.Id);
         command.ExecuteNonQuery();
     }
@@ -364,21 +363,21 @@ public sealed partial class TournamentStore : IDisposable
         command.Parameters.AddWithValue("$id", match.Id);
         command.Parameters.AddWithValue("$tournament", match.TournamentId);
         command.Parameters.AddWithValue("$stage", match.Stage);
-        command.Parameters.AddWithValue("$group", (object?)match.GroupName ?? System.DBNull.Value);
+        command.Parameters.AddWithValue("$group", (object?)match.GroupName ?? DBNull.Value);
         command.Parameters.AddWithValue("$round", match.RoundNumber);
         command.Parameters.AddWithValue("$roundName", match.RoundName);
         command.Parameters.AddWithValue("$number", match.MatchNumber);
-        command.Parameters.AddWithValue("$team1", (object?)match.Team1Id ?? System.DBNull.Value);
-        command.Parameters.AddWithValue("$team2", (object?)match.Team2Id ?? System.DBNull.Value);
+        command.Parameters.AddWithValue("$team1", (object?)match.Team1Id ?? DBNull.Value);
+        command.Parameters.AddWithValue("$team2", (object?)match.Team2Id ?? DBNull.Value);
         command.Parameters.AddWithValue("$origin1", match.Origin1);
         command.Parameters.AddWithValue("$origin2", match.Origin2);
-        command.Parameters.AddWithValue("$score1", (object?)match.Score1 ?? System.DBNull.Value);
-        command.Parameters.AddWithValue("$score2", (object?)match.Score2 ?? System.DBNull.Value);
-        command.Parameters.AddWithValue("$winner", (object?)match.WinnerId ?? System.DBNull.Value);
-        command.Parameters.AddWithValue("$winnerTo", (object?)match.WinnerToMatchId ?? System.DBNull.Value);
-        command.Parameters.AddWithValue("$winnerSlot", (object?)match.WinnerToSlot ?? System.DBNull.Value);
-        command.Parameters.AddWithValue("$loserTo", (object?)match.LoserToMatchId ?? System.DBNull.Value);
-        command.Parameters.AddWithValue("$loserSlot", (object?)match.LoserToSlot ?? System.DBNull.Value);
+        command.Parameters.AddWithValue("$score1", (object?)match.Score1 ?? DBNull.Value);
+        command.Parameters.AddWithValue("$score2", (object?)match.Score2 ?? DBNull.Value);
+        command.Parameters.AddWithValue("$winner", (object?)match.WinnerId ?? DBNull.Value);
+        command.Parameters.AddWithValue("$winnerTo", (object?)match.WinnerToMatchId ?? DBNull.Value);
+        command.Parameters.AddWithValue("$winnerSlot", (object?)match.WinnerToSlot ?? DBNull.Value);
+        command.Parameters.AddWithValue("$loserTo", (object?)match.LoserToMatchId ?? DBNull.Value);
+        command.Parameters.AddWithValue("$loserSlot", (object?)match.LoserToSlot ?? DBNull.Value);
     }
     private static string RequireName(string name, string message)
     {

@@ -1,6 +1,3 @@
-using System.Data.Common;
-using Microsoft.Data.Sqlite;
-
 namespace BelriBex.Core;
 
 public sealed partial class TournamentStore

@@ -1,6 +1,3 @@
-using System.Text.Json;
-using Microsoft.Data.Sqlite;
-
 namespace BelriBex.Core;
 
 /// <summary>
@@ -14,6 +11,6 @@ public sealed partial class TournamentStore : IDisposable
         string DisciplineId,
         string CategoryId,
         string System,
-        System.Collections.Generic.IReadOnlyList<string> Order,
+        IReadOnlyList<string> Order,
         bool Active);
 }

@@ -1,10 +1,6 @@
 using Microsoft.Data.Sqlite;
-using System.Data.Common;
 using System.Globalization;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 
 namespace BelriBex.Core;
 

@@ -1,9 +1,8 @@
-using System;
 using System.Windows;
 
 namespace BelriBex;
 
-public partial class App : System.Windows.Application
+public partial class App : Application
 {
     public App()
     {

@@ -1,6 +1,4 @@
 using System.Windows;
-using System.Windows.Controls;
-using BelriBex.Views;
 using BelriBex.Views.Admin;
 
 namespace BelriBex;

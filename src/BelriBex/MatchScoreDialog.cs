@@ -15,26 +15,26 @@ internal static class MatchScoreDialog
     public static MatchScoreResult? Ask(Window owner, string team1, string team2,
         int? current1, int? current2, bool allowDraw, string unit)
     {
-        System.Windows.Window localWindow = SiteDialog.Shell(owner, "Результат матча", false, false);
+        Window localWindow = SiteDialog.Shell(owner, "Результат матча", false, false);
 
-        System.Windows.Controls.TextBox home = ScoreField(current1?.ToString() ?? "");
-        System.Windows.Controls.TextBox away = ScoreField(current2?.ToString() ?? "");
-        System.Windows.Controls.TextBlock error = new TextBlock
+        TextBox home = ScoreField(current1?.ToString() ?? "");
+        TextBox away = ScoreField(current2?.ToString() ?? "");
+        TextBlock error = new TextBlock
         {
             Foreground = new SolidColorBrush(Color.FromRgb(185, 28, 28)),
             FontWeight = FontWeights.Bold, TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 8, 0, 0)
         };
-        System.Windows.Controls.StackPanel scoreLine = new StackPanel
+        StackPanel scoreLine = new StackPanel
         {
-            Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center
+            Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center
         };
         scoreLine.Children.Add(home);
         scoreLine.Children.Add(new TextBlock
             { Text = ":", Margin = new Thickness(10, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center,
             FontSize = 22, FontWeight = FontWeights.Bold });
         scoreLine.Children.Add(away);
-        System.Windows.Controls.StackPanel body = new StackPanel
+        StackPanel body = new StackPanel
         {
             MinWidth = 360,
             Children =
@@ -43,7 +43,7 @@ internal static class MatchScoreDialog
                     FontSize = 16, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap,
                     Margin = new Thickness(0, 0, 0, 8) },
                 new TextBlock { Text = unit, FontWeight = FontWeights.Bold,
-                    HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                    HorizontalAlignment = HorizontalAlignment.Center,
                     Margin = new Thickness(0, 0, 0, 8) },
                 scoreLine,
                 new TextBlock
@@ -60,26 +60,26 @@ internal static class MatchScoreDialog
         };
 
         MatchScoreResult? result = null;
-        System.Windows.Controls.Border card = SiteDialog.Card();
-        System.Windows.Controls.DockPanel content = new DockPanel();
+        Border card = SiteDialog.Card();
+        DockPanel content = new DockPanel();
         content.Children.Add(SiteDialog.Head("Результат матча"));
 
-        System.Windows.Controls.Border actions = new Border
+        Border actions = new Border
         {
             BorderBrush = new SolidColorBrush(Color.FromRgb(229, 231, 235)), BorderThickness = new Thickness(0, 1, 0, 0),
             Background = new SolidColorBrush(Color.FromRgb(248, 250, 252)), Padding = new Thickness(16)
         };
-        System.Windows.Controls.StackPanel buttons = new StackPanel
-            { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
-        System.Windows.Controls.Button localButton = new Button
-            { Content = "Очистить", Style = (System.Windows.Style)System.Windows.Application.Current.FindResource("DangerButton"), Margin = new Thickness(0, 0, 8, 0) };
-        System.Windows.Controls.Button clear = localButton;
-        System.Windows.Controls.Button localButton1 = new Button
-            { Content = "Отмена", Style = (System.Windows.Style)System.Windows.Application.Current.FindResource("GhostButton"), Margin = new Thickness(0, 0, 8, 0) };
-        System.Windows.Controls.Button cancel = localButton1;
-        System.Windows.Controls.Button localButton2 = new Button
-            { Content = "Сохранить", Style = (System.Windows.Style)System.Windows.Application.Current.FindResource("PrimaryButton") };
-        System.Windows.Controls.Button save = localButton2;
+        StackPanel buttons = new StackPanel
+            { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+        Button localButton = new Button
+            { Content = "Очистить", Style = (Style)Application.Current.FindResource("DangerButton"), Margin = new Thickness(0, 0, 8, 0) };
+        Button clear = localButton;
+        Button localButton1 = new Button
+            { Content = "Отмена", Style = (Style)Application.Current.FindResource("GhostButton"), Margin = new Thickness(0, 0, 8, 0) };
+        Button cancel = localButton1;
+        Button localButton2 = new Button
+            { Content = "Сохранить", Style = (Style)Application.Current.FindResource("PrimaryButton") };
+        Button save = localButton2;
         clear.Click += delegate { result = new MatchScoreResult(null, null); localWindow.DialogResult = true; };
         cancel.Click += delegate { localWindow.DialogResult = false; };
         save.Click += delegate
@@ -124,10 +124,10 @@ internal static class MatchScoreDialog
     }
 
     /// Поле со счётом: текст выделяется при входе
-    private static System.Windows.Controls.TextBox ScoreField(string text)
+    private static TextBox ScoreField(string text)
     {
-        System.Windows.Controls.TextBox localTextBox = new TextBox { Width = 72, Text = text, Style = (System.Windows.Style)System.Windows.Application.Current.FindResource("FieldBox"), FontSize = 16, FontWeight = FontWeights.ExtraBold, HorizontalContentAlignment = System.Windows.HorizontalAlignment.Center };
-        System.Windows.Controls.TextBox box = localTextBox;
+        TextBox localTextBox = new TextBox { Width = 72, Text = text, Style = (Style)Application.Current.FindResource("FieldBox"), FontSize = 16, FontWeight = FontWeights.ExtraBold, HorizontalContentAlignment = HorizontalAlignment.Center };
+        TextBox box = localTextBox;
         box.GotKeyboardFocus += delegate { box.SelectAll(); };
         return box;
     }

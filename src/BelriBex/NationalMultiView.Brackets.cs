@@ -1,8 +1,5 @@
-using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using BelriBex.Core;
@@ -12,7 +9,7 @@ namespace BelriBex;
 public partial class NationalMultiView : UserControl
 {
     private TournamentStore? _store;
-    private System.Action? _changed;
+    private Action? _changed;
     private Tournament? _tournament;
     private bool _archived;
     private bool _rendering;

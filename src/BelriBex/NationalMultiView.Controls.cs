@@ -1,8 +1,6 @@
-using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using BelriBex.Core;
 
 namespace BelriBex;
 
@@ -71,8 +69,8 @@ public partial class NationalMultiView : UserControl
 
     private static string ShortName(string name) => name.Length > 18 ? name[..16] + "…" : name;
 
-    private static System.Windows.Media.SolidColorBrush Brush(string hex) =>
-        (System.Windows.Media.SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFromString(hex)!;
+    private static SolidColorBrush Brush(string hex) =>
+        (SolidColorBrush)new BrushConverter().ConvertFromString(hex)!;
 
     // Стиль WPF из ресурсов приложения по имени ресурса.
     private static Style Need(string key) => (Style)Application.Current.FindResource(key);

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -158,9 +155,9 @@ public partial class NationalMultiView : UserControl
         return list;
     }
 
-    private System.Windows.Controls.ComboBox TeamCategoryCombo(bool teams)
+    private ComboBox TeamCategoryCombo(bool teams)
     {
-        var box = new System.Windows.Controls.ComboBox();
+        var box = new ComboBox();
         box.MinHeight = 36;
         box.Margin = new Thickness(0, 0, 0, 8);
         box.SelectionChanged += (_, _) =>
@@ -201,7 +198,7 @@ public partial class NationalMultiView : UserControl
     }
 
     /// <summary>Выбор команды или категории: ComboBoxItem с id в Tag, SelectedValue — этот id.</summary>
-    private static void Items(System.Windows.Controls.ComboBox box, IEnumerable<(string Id, string Label)> rows)
+    private static void Items(ComboBox box, IEnumerable<(string Id, string Label)> rows)
     {
         box.SelectedValuePath = "Tag";
         box.Items.Clear();
@@ -218,7 +215,7 @@ public partial class NationalMultiView : UserControl
         foreach (var value in values) items.Add(value);
     }
 
-    private static void Select(System.Windows.Controls.ComboBox box, string id) =>
+    private static void Select(ComboBox box, string id) =>
         box.SelectedValue = id;
 
     private bool NmCategoryMode;
@@ -233,8 +230,8 @@ public partial class NationalMultiView : UserControl
     }
 
     private void EnsureTeamCategoryPicks(
-        System.Windows.Controls.ComboBox teamPick,
-        System.Windows.Controls.ComboBox catPick,
+        ComboBox teamPick,
+        ComboBox catPick,
         out string teamId,
         out string categoryId)
     {
@@ -279,16 +276,16 @@ public partial class NationalMultiView : UserControl
             root.Children.Clear();
             StackPanel tabs = new StackPanel
             {
-                Orientation = System.Windows.Controls.Orientation.Horizontal,
+                Orientation = Orientation.Horizontal,
                 Margin = new Thickness(0.0, 0.0, 0.0, 12.0)
             };
-            System.Windows.Controls.Button teamsTab = Tab("Команды", !NmCategoryMode, delegate
+            Button teamsTab = Tab("Команды", !NmCategoryMode, delegate
             {
                 NmCategoryMode = false;
                 Rebuild();
             });
             tabs.Children.Add(teamsTab);
-            System.Windows.Controls.Button catsTab = Tab("Категории", NmCategoryMode, delegate
+            Button catsTab = Tab("Категории", NmCategoryMode, delegate
             {
                 NmCategoryMode = true;
                 Rebuild();
@@ -301,11 +298,11 @@ public partial class NationalMultiView : UserControl
             };
             split.ColumnDefinitions.Add(new ColumnDefinition
             {
-                Width = new System.Windows.GridLength(1.2, GridUnitType.Star)
+                Width = new GridLength(1.2, GridUnitType.Star)
             });
             split.ColumnDefinitions.Add(new ColumnDefinition
             {
-                Width = new System.Windows.GridLength(0.8, GridUnitType.Star)
+                Width = new GridLength(0.8, GridUnitType.Star)
             });
             ListBox list = new ListBox
             {
@@ -615,12 +612,12 @@ public partial class NationalMultiView : UserControl
 
     private static bool Confirm(string message)
     {
-        return System.Windows.MessageBox.Show(message, "Физра — турниры", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question) == System.Windows.MessageBoxResult.Yes;
+        return MessageBox.Show(message, "Физра — турниры", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
     }
 
-    private System.Windows.Controls.Button Tab(string caption, bool active, Action click)
+    private Button Tab(string caption, bool active, Action click)
     {
-        System.Windows.Controls.Button button = new System.Windows.Controls.Button();
+        Button button = new Button();
         button.Content = caption;
         button.Style = Need(active ? "PrimaryButton" : "GhostButton");
         button.Margin = new Thickness(0.0, 0.0, 8.0, 8.0);
@@ -631,7 +628,7 @@ public partial class NationalMultiView : UserControl
         return button;
     }
 
-    private System.Windows.Controls.Button Action(
+    private Button Action(
         string caption,
         Action click,
         bool primary = false,
@@ -639,7 +636,7 @@ public partial class NationalMultiView : UserControl
         bool good = false,
         Thickness margin = default(Thickness))
     {
-        System.Windows.Controls.Button button = new System.Windows.Controls.Button();
+        Button button = new Button();
         button.Content = caption;
         button.Style = Need(good ? "GoodButton" : (primary ? "PrimaryButton" : (danger ? "DangerButton" : "GhostButton")));
         button.Margin = margin;

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
 using BelriBex.Core;
 using System.Windows;
 using System.Windows.Controls;
@@ -53,8 +51,8 @@ public partial class NationalMultiView : UserControl
                         var name = Field(item.Name);
                         var modePick = new ComboBox { MinHeight = 36, Margin = new Thickness(0, 0, 0, 8) };
                         foreach (var mode in NationalMultiScoring.ScoreModes)
-                            modePick.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = mode.Item2, Tag = mode.Item1 });
-                        modePick.SelectedIndex = System.Math.Max(0, NationalMultiScoring.ScoreModes.ToList().FindIndex(mode => mode.Item1 == item.ScoreMode));
+                            modePick.Items.Add(new ComboBoxItem { Content = mode.Item2, Tag = mode.Item1 });
+                        modePick.SelectedIndex = Math.Max(0, NationalMultiScoring.ScoreModes.ToList().FindIndex(mode => mode.Item1 == item.ScoreMode));
                         var attempts = Field(item.AttemptsCount.ToString());
                         var panel = new StackPanel { MinWidth = 400 };
                         panel.Children.Add(Label("Название")); panel.Children.Add(name);
@@ -93,7 +91,7 @@ public partial class NationalMultiView : UserControl
                 var discName = Field("");
                 var modePick = new ComboBox { MinHeight = 36, Margin = new Thickness(0, 0, 0, 8) };
                 foreach (var mode in NationalMultiScoring.ScoreModes)
-                    modePick.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = mode.Item2, Tag = mode.Item1 });
+                    modePick.Items.Add(new ComboBoxItem { Content = mode.Item2, Tag = mode.Item1 });
                 modePick.SelectedIndex = 0;
                 addPanel.Children.Add(Label("Название")); addPanel.Children.Add(discName);
                 addPanel.Children.Add(Label("Тип ввода")); addPanel.Children.Add(modePick);
@@ -107,7 +105,7 @@ public partial class NationalMultiView : UserControl
 
                 root.Children.Add(new TextBlock { Text = "Шаблоны видов", FontWeight = FontWeights.Bold, Margin = new Thickness(0, 16, 0, 8) });
                 var templates = new WrapPanel();
-                var existing = disciplines.Select(discipline => discipline.Name).ToHashSet(System.StringComparer.CurrentCultureIgnoreCase);
+                var existing = disciplines.Select(discipline => discipline.Name).ToHashSet(StringComparer.CurrentCultureIgnoreCase);
                 IReadOnlyList<(string Name, string Mode, int Attempts)> presets = _tournament?.Sport switch
                 {
                     "athletics" => AthleticsScoring.DisciplinePresets,
@@ -166,11 +164,11 @@ internal static class WheelRouting
             if (args.Handled || viewer.ScrollableHeight <= 0) return;
             if (InnerCanScroll(args.OriginalSource as DependencyObject, viewer, args.Delta)) return;
             var lines = SystemParameters.WheelScrollLines;
-            var step = lines < 0 ? viewer.ViewportHeight * System.Math.Sign(args.Delta) : lines * 16d * (args.Delta / 120d);
+            var step = lines < 0 ? viewer.ViewportHeight * Math.Sign(args.Delta) : lines * 16d * (args.Delta / 120d);
             var target = viewer.VerticalOffset - step;
             if (target < 0) target = 0;
             if (target > viewer.ScrollableHeight) target = viewer.ScrollableHeight;
-            if (System.Math.Abs(target - viewer.VerticalOffset) < 0.1) return;
+            if (Math.Abs(target - viewer.VerticalOffset) < 0.1) return;
             viewer.ScrollToVerticalOffset(target);
             args.Handled = true;
         };

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using BelriBex.Core;
@@ -20,7 +18,7 @@ public partial class NationalMultiView
             if (!string.IsNullOrWhiteSpace(text))
             {
                 if (!int.TryParse(text.Trim(), out var number) || number < 1)
-                    throw new System.ArgumentException("Номер жеребьёвки — целое число ≥ 1 или пусто");
+                    throw new ArgumentException("Номер жеребьёвки — целое число ≥ 1 или пусто");
                 draw = number;
             }
             if (entries.All(item => item.DrawNo == draw)) return;
@@ -94,7 +92,7 @@ public partial class NationalMultiView
 
     private void EditAthlete(NmAthleteRow athlete, IReadOnlyList<NmParticipant> people, IReadOnlyList<NmDiscipline> disciplines, IReadOnlyList<NmTeam> teams, IReadOnlyList<NmCategory> categories)
     {
-        var entries = people.Where(person => string.Equals(person.Fio, athlete.Fio, System.StringComparison.CurrentCultureIgnoreCase) &&
+        var entries = people.Where(person => string.Equals(person.Fio, athlete.Fio, StringComparison.CurrentCultureIgnoreCase) &&
                                              person.TeamId == athlete.TeamId && person.CategoryId == athlete.CategoryId).ToList();
         var selected = entries.Select(item => item.DisciplineId).ToHashSet();
 
@@ -153,7 +151,7 @@ public partial class NationalMultiView
             var numbers = perEvent
                 ? BuildPerEventRandomDraw(people, athletes, drawScope)
                 : BuildUnifiedRandomDraw(people, athletes, drawScope);
-            if (numbers.Count == 0) throw new System.ArgumentException("Нет заявок по видам у выбранных участников");
+            if (numbers.Count == 0) throw new ArgumentException("Нет заявок по видам у выбранных участников");
             _store.NmSetDrawNumbers(_tournament!.Id, numbers);
             if (perEvent && !_store.NmDrawPerEvent(_tournament!.Id))
                 _store.NmSetDrawPerEvent(_tournament!.Id, true);
@@ -170,7 +168,7 @@ public partial class NationalMultiView
         foreach (var group in groups)
         {
             var next = 1;
-            foreach (var athlete in group.OrderBy(_ => System.Random.Shared.Next()))
+            foreach (var athlete in group.OrderBy(_ => Random.Shared.Next()))
             {
                 foreach (var entry in AthleteEntries(people, athlete))
                     numbers[entry.Id] = next;
@@ -192,7 +190,7 @@ public partial class NationalMultiView
             foreach (var group in groups)
             {
                 var next = 1;
-                foreach (var item in group.OrderBy(_ => System.Random.Shared.Next()))
+                foreach (var item in group.OrderBy(_ => Random.Shared.Next()))
                 {
                     numbers[item.Id] = next;
                     next++;
@@ -206,10 +204,10 @@ public partial class NationalMultiView
     {
         var scopeAthletes = athletes;
         if (scopeAthletes.Count == 0) { ShowError("Нет участников для жеребьёвки"); return; }
-        var teams = scopeAthletes.GroupBy(item => item.TeamName, System.StringComparer.CurrentCultureIgnoreCase)
-            .Select(group => (Name: group.First().TeamName, Count: group.Count())).OrderBy(item => item.Name, System.Collections.Generic.Comparer<string>.Create((a, b) => Russian.Compare(a, b))).ToList();
+        var teams = scopeAthletes.GroupBy(item => item.TeamName, StringComparer.CurrentCultureIgnoreCase)
+            .Select(group => (Name: group.First().TeamName, Count: group.Count())).OrderBy(item => item.Name, Comparer<string>.Create((a, b) => Russian.Compare(a, b))).ToList();
 
-        var inputs = new System.Collections.Generic.Dictionary<string, TextBox>(System.StringComparer.CurrentCultureIgnoreCase);
+        var inputs = new Dictionary<string, TextBox>(StringComparer.CurrentCultureIgnoreCase);
         var rows = new StackPanel();
         foreach (var team in teams)
         {
@@ -244,17 +242,17 @@ public partial class NationalMultiView
         if (!Modal("Жеребьёвка по школам", panel, "Назначить", cancel: true)) return;
         Run(() =>
         {
-            var order = new System.Collections.Generic.Dictionary<string, int>(System.StringComparer.CurrentCultureIgnoreCase);
+            var order = new Dictionary<string, int>(StringComparer.CurrentCultureIgnoreCase);
             // Бросаем при первой же некорректной школе — это единственное
             // проявление ошибки в массовом присвоении (нет per-row инлайн-валидации).
             foreach (var (name, box) in inputs)
             {
                 if (string.IsNullOrWhiteSpace(box.Text)) continue;
                 if (!int.TryParse(box.Text.Trim(), out var place) || place < 1)
-                    throw new System.ArgumentException("У «" + name + "» укажите целое место ≥ 1");
+                    throw new ArgumentException("У «" + name + "» укажите целое место ≥ 1");
                 order[name] = place;
             }
-            if (order.Count == 0) throw new System.ArgumentException("Укажите порядок хотя бы для одной школы");
+            if (order.Count == 0) throw new ArgumentException("Укажите порядок хотя бы для одной школы");
             var numbers = perEvent
                 ? BuildPerEventSchoolDraw(people, scopeAthletes, order, drawScope)
                 : BuildUnifiedSchoolDraw(people, scopeAthletes, order, drawScope);

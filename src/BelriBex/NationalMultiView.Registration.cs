@@ -1,10 +1,5 @@
-using System;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
-using BelriBex.Core;
-using Microsoft.Win32;
 
 namespace BelriBex;
 

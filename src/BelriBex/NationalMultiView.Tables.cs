@@ -1,23 +1,13 @@
-using System.IO;
-using System.Net.Http;
-using System.Runtime;
-using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using System.Windows.Documents;
 using System.Windows.Media;
-using System.Windows.Markup;
 using BelriBex.Core;
-using QRCoder;
 namespace BelriBex;
 
 public partial class NationalMultiView : UserControl
 {
-    UIElement OverallAthletes(IReadOnlyList<BelriBex.Core.NmOverallAthlete> rows, IReadOnlyList<BelriBex.Core.NmDiscipline> disciplines)
+    UIElement OverallAthletes(IReadOnlyList<NmOverallAthlete> rows, IReadOnlyList<NmDiscipline> disciplines)
     {
         var box = new StackPanel();
         foreach (var category in rows.Select(item => item.CategoryName).Distinct())
@@ -58,7 +48,7 @@ public partial class NationalMultiView : UserControl
         return box.Children.Count is 0 ? Muted("Нет данных для зачёта.") : box;
     }
 
-    UIElement OverallTeams(IReadOnlyList<BelriBex.Core.NmOverallTeam> rows)
+    UIElement OverallTeams(IReadOnlyList<NmOverallTeam> rows)
     {
         var box = new StackPanel();
         var settings = _store!.NmSettings(_tournament!.Id);

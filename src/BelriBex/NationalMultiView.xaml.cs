@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using System.Windows;
-using System.Windows.Media;
 using BelriBex.Core;
 
 namespace BelriBex;
@@ -29,7 +28,7 @@ public partial class NationalMultiView
         var title = "Схватка #" + bout.No + " · " + NmMatchWhere(bracket, bout);
         Window? window = null;
         var buttons = new Border { BorderBrush = Brush("#E5E7EB"), BorderThickness = new Thickness(0, 1, 0, 0), Background = Brush("#F8FAFC"), Padding = new Thickness(16), Child = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right } };
-        var actions = (StackPanel)((Border)buttons).Child;
+        var actions = (StackPanel)buttons.Child;
         if (bout.Status == "done")
         {
             actions.Children.Add(Action("Сбросить результат", () =>

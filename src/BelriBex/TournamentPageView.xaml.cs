@@ -1,8 +1,4 @@
-using System;
 using BelriBex.Core;
-using BelriBex;
-using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -110,7 +107,7 @@ internal static partial class VolleyballBoard
         Dictionary<string, string> names, Action<Match, Dictionary<string, string>> edit)
     {
         bool sets = sport == "volleyball";
-        var standings = Core.BracketBuilder.Standings(sport, teams, matches).ToDictionary(row => row.TeamId);
+        var standings = BracketBuilder.Standings(sport, teams, matches).ToDictionary(row => row.TeamId);
         var stats = Stats(teams, matches);
         var grid = new Grid();
         // Seed, team, one column per opponent, then points, totals, ratio and place.
@@ -161,7 +158,7 @@ internal static partial class VolleyballBoard
         }
 
         var viewer = new ScrollViewer { HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled };
-        viewer.Content = new Border { BorderBrush = Green, BorderThickness = new Thickness(2), CornerRadius = new CornerRadius(10), Margin = new Thickness(0, 4, 0, 8), HorizontalAlignment = HorizontalAlignment.Left, Background = Brushes.White, Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 16, ShadowDepth = 3, Opacity = 0.08, Color = System.Windows.Media.Color.FromRgb(22, 101, 52) }, Child = grid };
+        viewer.Content = new Border { BorderBrush = Green, BorderThickness = new Thickness(2), CornerRadius = new CornerRadius(10), Margin = new Thickness(0, 4, 0, 8), HorizontalAlignment = HorizontalAlignment.Left, Background = Brushes.White, Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 16, ShadowDepth = 3, Opacity = 0.08, Color = Color.FromRgb(22, 101, 52) }, Child = grid };
         return viewer;
     }
 
@@ -242,7 +239,7 @@ internal static partial class VolleyballBoard
     {
         var stack = new StackPanel();
         var rounds = source
-            .Where(match => !Core.BracketBuilder.IsBye(match) || match.Team1Id is not null || match.Team2Id is not null)
+            .Where(match => !BracketBuilder.IsBye(match) || match.Team1Id is not null || match.Team2Id is not null)
             .Where(match => match.Stage != "reset" || match.Team1Id is not null)
             .GroupBy(match => match.RoundNumber).OrderBy(group => group.Key).ToList();
         if (rounds.Count == 0)

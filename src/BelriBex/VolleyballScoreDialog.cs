@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
 using BelriBex.Core;
 using System.Windows;
 using System.Windows.Controls;
@@ -19,9 +17,9 @@ internal static class VolleyballScoreDialog
         {
             parsed = VolleyballScore.Parse(current);
         }
-        catch (System.ArgumentException)
+        catch (ArgumentException)
         {
-            parsed = System.Array.Empty<SetScore>();
+            parsed = Array.Empty<SetScore>();
         }
         (int, int) deciding = VolleyballScore.Count(parsed);
         // больше трёх партий или три победы — возможен только формат из 5 партий
@@ -61,7 +59,7 @@ internal static class VolleyballScoreDialog
             Button remove = new Button
             {
                 Content = "Убрать",
-                Style = (System.Windows.Style)System.Windows.Application.Current.FindResource("GhostButton"),
+                Style = (Style)Application.Current.FindResource("GhostButton"),
                 Margin = new Thickness(8, 0, 0, 0),
                 Padding = new Thickness(10, 6, 10, 6)
             };
@@ -103,8 +101,8 @@ internal static class VolleyballScoreDialog
         Button add = new Button
         {
             Content = "Партия",
-            Style = (System.Windows.Style)System.Windows.Application.Current.FindResource("GhostButton"),
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
+            Style = (Style)Application.Current.FindResource("GhostButton"),
+            HorizontalAlignment = HorizontalAlignment.Left,
             Margin = new Thickness(0, 0, 0, 4)
         };
         add.Click += delegate(object _, RoutedEventArgs _)
@@ -146,13 +144,13 @@ internal static class VolleyballScoreDialog
             Background = Brush("#F8FAFC"), Padding = new Thickness(16)
         };
         StackPanel buttons = new StackPanel
-            { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
+            { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
         Button clear = new Button
-            { Content = "Очистить", Style = (System.Windows.Style)System.Windows.Application.Current.FindResource("DangerButton"), Margin = new Thickness(0, 0, 8, 0) };
+            { Content = "Очистить", Style = (Style)Application.Current.FindResource("DangerButton"), Margin = new Thickness(0, 0, 8, 0) };
         Button cancel = new Button
-            { Content = "Отмена", Style = (System.Windows.Style)System.Windows.Application.Current.FindResource("GhostButton"), Margin = new Thickness(0, 0, 8, 0) };
+            { Content = "Отмена", Style = (Style)Application.Current.FindResource("GhostButton"), Margin = new Thickness(0, 0, 8, 0) };
         Button save = new Button
-            { Content = "Сохранить", Style = (System.Windows.Style)System.Windows.Application.Current.FindResource("PrimaryButton") };
+            { Content = "Сохранить", Style = (Style)Application.Current.FindResource("PrimaryButton") };
         clear.Click += delegate(object _, RoutedEventArgs _)
         {
             result = toThree.IsChecked == true ? "2|" : "3|";
@@ -180,7 +178,7 @@ internal static class VolleyballScoreDialog
                     }
                     if (!int.TryParse(h, out int hn) || !int.TryParse(a, out int an))
                     {
-                        throw new System.ArgumentException("Очки партии — целые числа");
+                        throw new ArgumentException("Очки партии — целые числа");
                     }
                     sets.Add(new SetScore(hn, an));
                 }
@@ -189,7 +187,7 @@ internal static class VolleyballScoreDialog
                 result = format + "|" + VolleyballScore.Format(sets);
                 window.DialogResult = true;
             }
-            catch (System.ArgumentException ex)
+            catch (ArgumentException ex)
             {
                 error.Text = ex.Message;
             }
@@ -223,9 +221,9 @@ internal static class VolleyballScoreDialog
         {
             Width = 72,
             Text = text,
-            Style = (System.Windows.Style)System.Windows.Application.Current.FindResource("FieldBox"),
+            Style = (Style)Application.Current.FindResource("FieldBox"),
             FontSize = 16, FontWeight = FontWeights.ExtraBold,
-            HorizontalContentAlignment = System.Windows.HorizontalAlignment.Center
+            HorizontalContentAlignment = HorizontalAlignment.Center
         };
         box.GotKeyboardFocus += delegate { box.SelectAll(); };
         box.PreviewMouseLeftButtonDown += delegate(object _, System.Windows.Input.MouseButtonEventArgs e)

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -62,7 +59,7 @@ internal sealed class VolleyballScoreboardWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Background = new LinearGradientBrush(
             Color.FromRgb(0x10, 0x23, 0x3d), Color.FromRgb(0x07, 0x11, 0x1f),
-            new System.Windows.Point(0.5, 0), new System.Windows.Point(0.5, 1));
+            new Point(0.5, 0), new Point(0.5, 1));
         FontFamily = new FontFamily("Segoe UI");
 
         _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
@@ -133,7 +130,7 @@ internal sealed class VolleyballScoreboardWindow : Window
         _timeoutOverlay = new Border
         {
             Background = new SolidColorBrush(Color.FromArgb(210, 0x0B, 0x12, 0x20)),
-            Visibility = System.Windows.Visibility.Collapsed,
+            Visibility = Visibility.Collapsed,
             Child = new Border
             {
                 Background = Brush("#111827"),
@@ -234,7 +231,7 @@ internal sealed class VolleyballScoreboardWindow : Window
 
         var actions = new StackPanel
         {
-            Orientation = System.Windows.Controls.Orientation.Horizontal,
+            Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Right
         };
         actions.Children.Add(Action("Поменять стороны", () => { _state.Swapped = !_state.Swapped; Refresh(); }));
@@ -262,7 +259,7 @@ internal sealed class VolleyballScoreboardWindow : Window
         clockBox.Children.Add(_clock);
         var clockRow = new StackPanel
         {
-            Orientation = System.Windows.Controls.Orientation.Horizontal,
+            Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(0, 6, 0, 0)
         };
@@ -286,7 +283,7 @@ internal sealed class VolleyballScoreboardWindow : Window
 
         var actions = new StackPanel
         {
-            Orientation = System.Windows.Controls.Orientation.Horizontal,
+            Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Right
         };
         actions.Children.Add(Action("Новая партия", () => Run(() => VolleyballBoardRules.NewSet(_state))));
@@ -360,7 +357,7 @@ internal sealed class VolleyballScoreboardWindow : Window
         _countdownKind = label; _countdownLeft = seconds;
         _timeoutLabel.Text = label;
         _timeoutSec.Text = seconds.ToString();
-        _timeoutOverlay.Visibility = System.Windows.Visibility.Visible;
+        _timeoutOverlay.Visibility = Visibility.Visible;
         _countdown.Stop(); _countdown.Start();
     }
 
@@ -379,7 +376,7 @@ internal sealed class VolleyballScoreboardWindow : Window
     private void StopCountdown()
     {
         _countdown.Stop();
-        _timeoutOverlay.Visibility = System.Windows.Visibility.Collapsed;
+        _timeoutOverlay.Visibility = Visibility.Collapsed;
     }
 
     private void BestOf_Changed(object sender, SelectionChangedEventArgs e)
@@ -463,7 +460,7 @@ internal sealed class VolleyballScoreboardWindow : Window
         int? chosen = null;
         home.Click += (_, _) => { chosen = 1; dialog.DialogResult = true; };
         away.Click += (_, _) => { chosen = 2; dialog.DialogResult = true; };
-        var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
+        var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
         row.Children.Add(home);
         row.Children.Add(away);
         DialogBody(dialog).Children.Add(row);
@@ -577,8 +574,8 @@ internal sealed class VolleyballScoreboardWindow : Window
         PaintClock();
         PaintSide(_left, 1);
         PaintSide(_right, 2);
-        if (_clockBox != null) _clockBox.Visibility = _state.ShowTimer ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-        _rostersHost.Visibility = _state.ShowLineup ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+        if (_clockBox != null) _clockBox.Visibility = _state.ShowTimer ? Visibility.Visible : Visibility.Collapsed;
+        _rostersHost.Visibility = _state.ShowLineup ? Visibility.Visible : Visibility.Collapsed;
         _rosterCaption.Text = $"Стартовый состав · партия {_state.Finished.Count + 1}";
         PaintRoster(_rosterLeft, _state.Swapped ? 2 : 1);
         PaintRoster(_rosterRight, _state.Swapped ? 1 : 2);
@@ -664,10 +661,10 @@ internal sealed class VolleyballScoreboardWindow : Window
 
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (_locked || e.OriginalSource is System.Windows.Controls.TextBox or System.Windows.Controls.PasswordBox ||
-            _timeoutOverlay.Visibility == System.Windows.Visibility.Visible)
+        if (_locked || e.OriginalSource is TextBox or PasswordBox ||
+            _timeoutOverlay.Visibility == Visibility.Visible)
         {
-            if (e.Key == Key.Escape && _timeoutOverlay.Visibility == System.Windows.Visibility.Visible)
+            if (e.Key == Key.Escape && _timeoutOverlay.Visibility == Visibility.Visible)
             {
                 StopCountdown();
                 e.Handled = true;
@@ -782,7 +779,7 @@ internal sealed class VolleyballScoreboardWindow : Window
         {
             Content = text, Background = background, Foreground = Brushes.White,
             FontWeight = FontWeights.SemiBold, Padding = new Thickness(12, 8, 12, 8),
-            BorderThickness = new Thickness(0), Cursor = System.Windows.Input.Cursors.Hand,
+            BorderThickness = new Thickness(0), Cursor = Cursors.Hand,
             Template = new ControlTemplate(typeof(Button)) { VisualTree = template }
         };
     }
