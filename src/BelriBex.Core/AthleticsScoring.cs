@@ -7,7 +7,7 @@ namespace BelriBex.Core;
 public static class AthleticsScoring
 {
     /// <summary>Беговые виды, барьеры, эстафеты и прыжки.</summary>
-    public static readonly IReadOnlyList<(string Name, string Kind, int Format)> DisciplinePresets = new[]
+    public static readonly IReadOnlyList<(string Name, string Mode, int Attempts)> DisciplinePresets = new[]
     {
         ("30 м", "time", 1),
         ("60 м", "time", 1),
@@ -34,7 +34,7 @@ public static class AthleticsScoring
     };
 
     /// <summary>Национальные прыжки.</summary>
-    public static readonly IReadOnlyList<(string Name, string Kind, int Format)> JumpPresets = new[]
+    public static readonly IReadOnlyList<(string Name, string Mode, int Attempts)> JumpPresets = new[]
     {
         ("Ыстанга", "distance", 3),
         ("Кылыы", "distance", 3),

@@ -611,7 +611,7 @@ public static class BracketBuilder
 
                 var participants = snapshot[match.Id];
 
-                if (participants.Item1 != match.Team1Id || participants.Item2 != match.Team2Id)
+                if (participants.Team1Id != match.Team1Id || participants.Team2Id != match.Team2Id)
                 {
                     if (match.Score1 is not null || match.Score2 is not null)
                     {
@@ -669,7 +669,7 @@ public static class BracketBuilder
     /// (из нижней сетки): тогда соперники финала встречаются ещё раз.
     /// Иначе матч дожима очищается.
     /// </summary>
-    private static bool FillReset(IList<Match> matches, Dictionary<string, (string?, string?, int?, int?)> snapshot)
+    private static bool FillReset(IList<Match> matches, Dictionary<string, (string? Team1Id, string? Team2Id, int? Score1, int? Score2)> snapshot)
     {
         var reset = matches.FirstOrDefault(match => match.Stage == "reset");
         var final = matches.FirstOrDefault(match => match.Stage == "final");
@@ -705,10 +705,10 @@ public static class BracketBuilder
         }
 
         var participants = snapshot[reset.Id];
-        if (participants.Item1 == reset.Team1Id && participants.Item2 == reset.Team2Id)
+        if (participants.Team1Id == reset.Team1Id && participants.Team2Id == reset.Team2Id)
         {
-            reset.Score1 = participants.Item3;
-            reset.Score2 = participants.Item4;
+            reset.Score1 = participants.Score1;
+            reset.Score2 = participants.Score2;
         }
 
         if (reset.WinnerId is null && reset.Score1 is not null && reset.Score2 is not null &&

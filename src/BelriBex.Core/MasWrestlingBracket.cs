@@ -91,8 +91,8 @@ public static class MasWrestlingBracket
         List<int> ids)
     {
         var winners = new List<MasRef>();
-        var pairs = queue.Count;
-        for (var i = 0; i + 1 < pairs; i += 2)
+        var entrants = queue.Count;
+        for (var i = 0; i + 1 < entrants; i += 2)
         {
             var number = bouts.Count + 1;
             bouts.Add(new MasBoutPlan
@@ -107,7 +107,7 @@ public static class MasWrestlingBracket
             ids.Add(number);
             winners.Add(new MasRef('W', number));
         }
-        if (pairs % 2 == 1)
+        if (entrants % 2 == 1)
         {
             byes.Add(new MasByePlan { Group = group, Stage = stage, Tour = tour, Ref = queue[^1] });
             winners.Insert(0, queue[^1]);

@@ -10,7 +10,7 @@ public static class NationalMultiScoring
     private static readonly Regex TimeParts = new(@"^\s*(\d+)\s*:\s*(\d+(?:[.,]\d+)?)\s*$", RegexOptions.Compiled);
     private static readonly Regex TimeThree = new(@"^\s*(\d+)\s*:\s*(\d+)\s*:\s*(\d+(?:[.,]\d+)?)\s*$", RegexOptions.Compiled);
 
-    public static readonly IReadOnlyList<(string Name, string Mode, int Tries)> DisciplinePresets =
+    public static readonly IReadOnlyList<(string Name, string Mode, int Attempts)> DisciplinePresets =
     [
         ("Үс төгүл үс", "distance", 3),
         ("Тутум эргиир", "count", 1),
@@ -279,16 +279,16 @@ public static class NationalMultiScoring
                 {
                     placesByDiscipline.TryGetValue(discipline.Id, out var map);
                     map ??= new Dictionary<string, int>();
-                    var usedDistances = teamGroup
+                    var usedPlaces = teamGroup
                         .Where(person => person.DisciplineId == discipline.Id && map.ContainsKey(person.Id))
                         .Select(person => map[person.Id])
                         .OrderBy(place => place)
                         .Take(cutoff)
                         .ToList();
-                    points += usedDistances.Sum();
-                    scored += usedDistances.Count;
+                    points += usedPlaces.Sum();
+                    scored += usedPlaces.Count;
 
-                    var missing = Math.Max(0, cutoff - usedDistances.Count);
+                    var missing = Math.Max(0, cutoff - usedPlaces.Count);
                     if (missing <= 0 || penaltyMode is not ("fixed" or "field")) continue;
 
                     var fieldSize = people.Count(person =>

@@ -51,12 +51,12 @@ public sealed partial class TournamentStore : IDisposable
             var sets = VolleyballScore.Parse(setsData);
             int? score1 = null;
             int? score2 = null;
-            string? sets_text = null;
+            string? setsText = null;
             if (sets.Count > 0)
             {
                 VolleyballScore.Validate(sets, setsToWin);
                 (score1, score2) = VolleyballScore.Count(sets);
-                sets_text = VolleyballScore.Format(sets);
+                setsText = VolleyballScore.Format(sets);
             }
             using var lookup = _connection.CreateCommand();
             lookup.CommandText = "SELECT tournament_id, stage, team1_id, team2_id FROM matches WHERE id = $id;";
@@ -84,7 +84,7 @@ public sealed partial class TournamentStore : IDisposable
                 throw new ArgumentException("Счёт матча для этого вида не используется");
             }
             BracketBuilder.ValidateScore(sport, stage, score1, score2);
-            ApplyAndSave(tournamentId, sport!, matchId, score1, score2, sets_text, replaceSets: true);
+            ApplyAndSave(tournamentId, sport!, matchId, score1, score2, setsText, replaceSets: true);
         }
     }
 

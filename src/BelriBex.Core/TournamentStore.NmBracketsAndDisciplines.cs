@@ -6,7 +6,7 @@ namespace BelriBex.Core;
 
 public sealed partial class TournamentStore : IDisposable
 {
-        public void NmClearBracket(string tournamentId, string disciplineId, string categoryId)
+    public void NmClearBracket(string tournamentId, string disciplineId, string categoryId)
     {
         RequireNm(tournamentId, true);
         lock (_gate)

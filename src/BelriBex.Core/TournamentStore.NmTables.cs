@@ -297,11 +297,11 @@ VALUES ($id, $tournament, $discipline, $team, $category, $fio, NULL, NULL, NULL,
     }
 
     private void SeedNmDefaults(string tournamentId,
-        IReadOnlyList<(string Name, string ScoreMode, int Attempts)> presets)
+        IReadOnlyList<(string Name, string Mode, int Attempts)> presets)
     {
         foreach (var item in presets)
         {
-            NmAddDiscipline(tournamentId, item.Name, item.ScoreMode, item.Attempts);
+            NmAddDiscipline(tournamentId, item.Name, item.Mode, item.Attempts);
         }
     }
 

@@ -15,7 +15,7 @@ internal static class MatchScoreDialog
     public static MatchScoreResult? Ask(Window owner, string team1, string team2,
         int? current1, int? current2, bool allowDraw, string unit)
     {
-        Window localWindow = SiteDialog.Shell(owner, "Результат матча", false, false);
+        Window window = SiteDialog.Shell(owner, "Результат матча", false, false);
 
         TextBox home = ScoreField(current1?.ToString() ?? "");
         TextBox away = ScoreField(current2?.ToString() ?? "");
@@ -71,17 +71,14 @@ internal static class MatchScoreDialog
         };
         StackPanel buttons = new StackPanel
             { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-        Button localButton = new Button
+        Button clear = new Button
             { Content = "Очистить", Style = (Style)Application.Current.FindResource("DangerButton"), Margin = new Thickness(0, 0, 8, 0) };
-        Button clear = localButton;
-        Button localButton1 = new Button
+        Button cancel = new Button
             { Content = "Отмена", Style = (Style)Application.Current.FindResource("GhostButton"), Margin = new Thickness(0, 0, 8, 0) };
-        Button cancel = localButton1;
-        Button localButton2 = new Button
+        Button save = new Button
             { Content = "Сохранить", Style = (Style)Application.Current.FindResource("PrimaryButton") };
-        Button save = localButton2;
-        clear.Click += delegate { result = new MatchScoreResult(null, null); localWindow.DialogResult = true; };
-        cancel.Click += delegate { localWindow.DialogResult = false; };
+        clear.Click += delegate { result = new MatchScoreResult(null, null); window.DialogResult = true; };
+        cancel.Click += delegate { window.DialogResult = false; };
         save.Click += delegate
         {
             string h = home.Text.Trim();
@@ -89,7 +86,7 @@ internal static class MatchScoreDialog
             if (h.Length == 0 && a.Length == 0)
             {
                 result = new MatchScoreResult(null, null);
-                localWindow.DialogResult = true;
+                window.DialogResult = true;
                 return;
             }
 
@@ -107,7 +104,7 @@ internal static class MatchScoreDialog
             }
 
             result = new MatchScoreResult(hn, an);
-            localWindow.DialogResult = true;
+            window.DialogResult = true;
         };
         buttons.Children.Add(clear);
         buttons.Children.Add(cancel);
@@ -118,16 +115,15 @@ internal static class MatchScoreDialog
         content.Children.Add(SiteDialog.Body(body));
         card.Child = content;
 
-        localWindow.Content = SiteDialog.Shade(card);
-        SiteDialog.WireEscape(localWindow);
-        return localWindow.ShowDialog() == true ? result : null;
+        window.Content = SiteDialog.Shade(card);
+        SiteDialog.WireEscape(window);
+        return window.ShowDialog() == true ? result : null;
     }
 
     /// Поле со счётом: текст выделяется при входе
     private static TextBox ScoreField(string text)
     {
-        TextBox localTextBox = new TextBox { Width = 72, Text = text, Style = (Style)Application.Current.FindResource("FieldBox"), FontSize = 16, FontWeight = FontWeights.ExtraBold, HorizontalContentAlignment = HorizontalAlignment.Center };
-        TextBox box = localTextBox;
+        TextBox box = new TextBox { Width = 72, Text = text, Style = (Style)Application.Current.FindResource("FieldBox"), FontSize = 16, FontWeight = FontWeights.ExtraBold, HorizontalContentAlignment = HorizontalAlignment.Center };
         box.GotKeyboardFocus += delegate { box.SelectAll(); };
         return box;
     }

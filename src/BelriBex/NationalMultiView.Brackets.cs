@@ -272,13 +272,13 @@ public partial class NationalMultiView : UserControl
                 }
                 items.Add(NmByeCard(bracket, bye, nextIsFinal));
             }
-            DockPanel column0 = new() { LastChildFill = true };
-            Border title0 = MasWrestlingChrome.RoundTitle(stageTitle, round[0].Tour.ToString(), group != "B");
-            DockPanel.SetDock(title0, Dock.Top);
-            column0.Children.Add(title0);
-            column0.Children.Add(SiteDialog.RoundBody(items));
-            Grid.SetColumn(column0, column * 2);
-            grid.Children.Add(column0);
+            DockPanel columnPanel = new() { LastChildFill = true };
+            Border roundTitle = MasWrestlingChrome.RoundTitle(stageTitle, round[0].Tour.ToString(), group != "B");
+            DockPanel.SetDock(roundTitle, Dock.Top);
+            columnPanel.Children.Add(roundTitle);
+            columnPanel.Children.Add(SiteDialog.RoundBody(items));
+            Grid.SetColumn(columnPanel, column * 2);
+            grid.Children.Add(columnPanel);
         }
         left.Children.Add(grid);
         panel.Children.Add(left);

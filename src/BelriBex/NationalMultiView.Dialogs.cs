@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using BelriBex.Core;
-using WpfApplication = System.Windows.Application;
 
 namespace BelriBex;
 
@@ -533,9 +532,9 @@ public partial class NationalMultiView : UserControl
         List<NmParticipant> list = people.ToList();
         list.Sort(delegate (NmParticipant a, NmParticipant b)
         {
-            string key = a.TeamName + "|" + a.CategoryName;
-            string key2 = b.TeamName + "|" + b.CategoryName;
-            int byGroup = Russian.Compare(key, key2);
+            string keyA = a.TeamName + "|" + a.CategoryName;
+            string keyB = b.TeamName + "|" + b.CategoryName;
+            int byGroup = Russian.Compare(keyA, keyB);
             if (byGroup != 0)
             {
                 return byGroup;
@@ -654,7 +653,7 @@ public partial class NationalMultiView : UserControl
 
     private static bool Modal(string title, UIElement body, string accept, bool cancel = true, bool wide = false, Func<bool>? valid = null)
     {
-        Window owner = WpfApplication.Current!.MainWindow;
+        Window owner = Application.Current!.MainWindow;
         return SiteDialog.Show(owner, title, body, accept, cancel, wide, valid);
     }
 

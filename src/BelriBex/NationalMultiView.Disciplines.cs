@@ -51,8 +51,8 @@ public partial class NationalMultiView : UserControl
                         var name = Field(item.Name);
                         var modePick = new ComboBox { MinHeight = 36, Margin = new Thickness(0, 0, 0, 8) };
                         foreach (var mode in NationalMultiScoring.ScoreModes)
-                            modePick.Items.Add(new ComboBoxItem { Content = mode.Item2, Tag = mode.Item1 });
-                        modePick.SelectedIndex = Math.Max(0, NationalMultiScoring.ScoreModes.ToList().FindIndex(mode => mode.Item1 == item.ScoreMode));
+                            modePick.Items.Add(new ComboBoxItem { Content = mode.Label, Tag = mode.Id });
+                        modePick.SelectedIndex = Math.Max(0, NationalMultiScoring.ScoreModes.ToList().FindIndex(mode => mode.Id == item.ScoreMode));
                         var attempts = Field(item.AttemptsCount.ToString());
                         var panel = new StackPanel { MinWidth = 400 };
                         panel.Children.Add(Label("Название")); panel.Children.Add(name);
@@ -91,7 +91,7 @@ public partial class NationalMultiView : UserControl
                 var discName = Field("");
                 var modePick = new ComboBox { MinHeight = 36, Margin = new Thickness(0, 0, 0, 8) };
                 foreach (var mode in NationalMultiScoring.ScoreModes)
-                    modePick.Items.Add(new ComboBoxItem { Content = mode.Item2, Tag = mode.Item1 });
+                    modePick.Items.Add(new ComboBoxItem { Content = mode.Label, Tag = mode.Id });
                 modePick.SelectedIndex = 0;
                 addPanel.Children.Add(Label("Название")); addPanel.Children.Add(discName);
                 addPanel.Children.Add(Label("Тип ввода")); addPanel.Children.Add(modePick);

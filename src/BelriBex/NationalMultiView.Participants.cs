@@ -202,9 +202,8 @@ public partial class NationalMultiView
 
     private void SchoolDraw(IReadOnlyList<NmParticipant> people, IReadOnlyList<NmAthleteRow> athletes, string drawScope, bool perEvent)
     {
-        var scopeAthletes = athletes;
-        if (scopeAthletes.Count == 0) { ShowError("Нет участников для жеребьёвки"); return; }
-        var teams = scopeAthletes.GroupBy(item => item.TeamName, StringComparer.CurrentCultureIgnoreCase)
+        if (athletes.Count == 0) { ShowError("Нет участников для жеребьёвки"); return; }
+        var teams = athletes.GroupBy(item => item.TeamName, StringComparer.CurrentCultureIgnoreCase)
             .Select(group => (Name: group.First().TeamName, Count: group.Count())).OrderBy(item => item.Name, Comparer<string>.Create((a, b) => Russian.Compare(a, b))).ToList();
 
         var inputs = new Dictionary<string, TextBox>(StringComparer.CurrentCultureIgnoreCase);
@@ -254,8 +253,8 @@ public partial class NationalMultiView
             }
             if (order.Count == 0) throw new ArgumentException("Укажите порядок хотя бы для одной школы");
             var numbers = perEvent
-                ? BuildPerEventSchoolDraw(people, scopeAthletes, order, drawScope)
-                : BuildUnifiedSchoolDraw(people, scopeAthletes, order, drawScope);
+                ? BuildPerEventSchoolDraw(people, athletes, order, drawScope)
+                : BuildUnifiedSchoolDraw(people, athletes, order, drawScope);
             _store.NmSetDrawNumbers(_tournament!.Id, numbers);
             Refresh();
         });

@@ -427,12 +427,11 @@ public partial class NationalMultiView : UserControl
                     else
                     {
                         TextBox box = ResultField(item.Attempt1 ?? "");
-                        NmParticipant participant = item;
                         box.LostFocus += delegate
                         {
                             if (!_rendering)
                             {
-                                SaveAttempts(participant, new[] { box });
+                                SaveAttempts(item, new[] { box });
                             }
                         };
                         AddCell(protocolGrid, row, col, MedalField(box, place));
@@ -445,12 +444,11 @@ public partial class NationalMultiView : UserControl
                     {
                         TextBox field = ResultField(item.Attempts[j] ?? "");
                         fields[j] = field;
-                        NmParticipant participant = item;
                         field.LostFocus += delegate
                         {
                             if (!_rendering)
                             {
-                                SaveAttempts(participant, fields);
+                                SaveAttempts(item, fields);
                             }
                         };
                         AddCell(protocolGrid, row, col++, field);

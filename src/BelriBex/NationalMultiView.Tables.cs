@@ -245,34 +245,32 @@ public partial class NationalMultiView : UserControl
         var row = 1;
         foreach (var (athlete, entries, draw) in ordered)
         {
-            var categories0 = string.Join(", ", entries.Select(entry => entry.DisciplineName));
+            var disciplineNames = string.Join(", ", entries.Select(entry => entry.DisciplineName));
             var shown = draw?.ToString() ?? "";
             var drawField = NumberBox(shown);
             drawField.IsReadOnly = _archived;
             drawField.Margin = new Thickness(4, 4, 4, 4);
-            var localEntries = entries;
             drawField.LostFocus += (_, _) =>
             {
                 if (_rendering || drawField.Text == shown) return;
-                SaveAthleteDraw(localEntries, drawField.Text);
+                SaveAthleteDraw(entries, drawField.Text);
             };
             AddCell(grid, row, 0, drawField);
             AddCell(grid, row, 1, Cell(athlete.Fio, bold: true));
             AddCell(grid, row, 2, Cell(athlete.TeamName));
             AddCell(grid, row, 3, Cell(athlete.CategoryName));
-            AddCell(grid, row, 4, Cell(categories0));
+            AddCell(grid, row, 4, Cell(disciplineNames));
             if (!_archived)
             {
                 var actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-                var local = athlete;
-                actions.Children.Add(Action("Изменить", () => EditAthlete(local, people, disciplines, teams, categories),
+                actions.Children.Add(Action("Изменить", () => EditAthlete(athlete, people, disciplines, teams, categories),
                     margin: new Thickness(4, 4, 4, 4)));
                 actions.Children.Add(Action("Удалить", () =>
                 {
-                    if (Confirm($"Удалить участника «{local.Fio}» из всех видов?"))
+                    if (Confirm($"Удалить участника «{athlete.Fio}» из всех видов?"))
                         Run(() =>
                         {
-                            _store!.NmRemoveAthlete(_tournament!.Id, local.Fio, local.TeamId, local.CategoryId);
+                            _store!.NmRemoveAthlete(_tournament!.Id, athlete.Fio, athlete.TeamId, athlete.CategoryId);
                             Refresh();
                             _changed?.Invoke();
                         });

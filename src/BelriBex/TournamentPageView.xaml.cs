@@ -195,16 +195,16 @@ public partial class TournamentPageView : UserControl
 
         string? shownGroup = null;
         string? shownRound = null;
-        var shownRound_robinStandings = false;
+        var shownRoundRobinStandings = false;
         foreach (var match in matches)
         {
             var noPlaceholder = match.Stage != "reset" || (match.Team1Id is not null && match.Team2Id is not null);
             if (noPlaceholder)
             {
-                if (match.Stage == "round_robin" && !shownRound_robinStandings)
+                if (match.Stage == "round_robin" && !shownRoundRobinStandings)
                 {
                     AddStandings(BracketBuilder.Standings(tournament.Sport, tournament.Teams, matches));
-                    shownRound_robinStandings = true;
+                    shownRoundRobinStandings = true;
                 }
 
                 if (match.Stage == "group" && match.GroupName != shownGroup)
@@ -542,8 +542,8 @@ public partial class TournamentPageView : UserControl
         }
 
         var sport = _store.Get(_tournamentId)?.Sport;
-        var finishAtheleteCompetition = sport is not null && TournamentLabels.IsAthleteSport(sport);
-        var message = finishAtheleteCompetition
+        var finishAthleteCompetition = sport is not null && TournamentLabels.IsAthleteSport(sport);
+        var message = finishAthleteCompetition
             ? "Завершить соревнование и перенести его в архив? Результаты и состав больше нельзя будет менять."
             : "Завершить турнир и перенести его в архив? Счета больше нельзя будет менять.";
         if (MessageBox.Show(message, "Физра — турниры", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)

@@ -310,10 +310,10 @@ internal static partial class VolleyballBoard
             }
             catch (ArgumentException) { parsed = Array.Empty<SetScore>(); }
             var balls = VolleyballScore.Balls(parsed);
-            sides[match.Team1Id].BallsWon += balls.Item1;
-            sides[match.Team1Id].BallsLost += balls.Item2;
-            sides[match.Team2Id].BallsWon += balls.Item2;
-            sides[match.Team2Id].BallsLost += balls.Item1;
+            sides[match.Team1Id].BallsWon += balls.Home;
+            sides[match.Team1Id].BallsLost += balls.Away;
+            sides[match.Team2Id].BallsWon += balls.Away;
+            sides[match.Team2Id].BallsLost += balls.Home;
         }
         return sides;
     }

@@ -21,9 +21,9 @@ internal static class VolleyballScoreDialog
         {
             parsed = Array.Empty<SetScore>();
         }
-        (int, int) deciding = VolleyballScore.Count(parsed);
+        var won = VolleyballScore.Count(parsed);
         // больше трёх партий или три победы — возможен только формат из 5 партий
-        bestOf = parsed.Count > 3 || deciding.Item1 >= 3 || deciding.Item2 >= 3
+        bestOf = parsed.Count > 3 || won.Home >= 3 || won.Away >= 3
             ? 5
             : bestOf == 3 ? 3 : 5;
 
@@ -167,9 +167,7 @@ internal static class VolleyballScoreDialog
                 List<SetScore> sets = new List<SetScore>();
                 foreach (object child in rows.Children)
                 {
-                    (TextBox Home, TextBox Away) tag = ((TextBox, TextBox))((StackPanel)child).Tag;
-                    TextBox home = tag.Home;
-                    TextBox away = tag.Away;
+                    var (home, away) = ((TextBox, TextBox))((StackPanel)child).Tag;
                     string h = home.Text.Trim();
                     string a = away.Text.Trim();
                     if (h.Length == 0 && a.Length == 0)
@@ -209,9 +207,7 @@ internal static class VolleyballScoreDialog
     /// Строка партии, в которой не введены очки
     private static bool RowEmpty(StackPanel line)
     {
-        (TextBox Home, TextBox Away) tag = ((TextBox, TextBox))line.Tag;
-        TextBox home = tag.Home;
-        TextBox away = tag.Away;
+        var (home, away) = ((TextBox, TextBox))line.Tag;
         return home.Text.Trim().Length == 0 && away.Text.Trim().Length == 0;
     }
 
