@@ -20,9 +20,9 @@ public sealed partial class TournamentStore
 
     /// <summary>
     /// Назначает категории набор видов и приводит к нему записи участников категории.
-    /// Возвращает сколько это стоило: удалённых категорией, спортсменов и их записей.
+    /// Возвращает, сколько спортсменов в категории и сколько их записей добавлено и удалено.
     /// </summary>
-    public (int Categories, int Athletes, int Entries) NmSetCategoryDisciplines(
+    public (int Athletes, int Added, int Removed) NmSetCategoryDisciplines(
         string tournamentId, string categoryId, bool all, IReadOnlyList<string> disciplineIds)
     {
         RequireNm(tournamentId, writing: true);

@@ -201,14 +201,14 @@ public partial class NationalMultiView : UserControl
             {
                 bool isPlace = discipline.ScoreMode == "place";
                 MasBracketView bracket = null;
-                string placeUi = "manual";
+                string placeMode = "manual";
                 if (isPlace)
                 {
                     chips.Children.Add(MasWrestlingChrome.Chip("Места:", (_categoryFilter == "") ? "вручную или по сетке (выберите категорию)" : "схватки: до двух поражений или круг"));
                     if (_categoryFilter != "")
                     {
                         bracket = store.NmBracket(tournament.Id, discipline.Id, _categoryFilter);
-                        placeUi = NmPlaceMode(bracket, discipline.Id, _categoryFilter);
+                        placeMode = NmPlaceMode(bracket, discipline.Id, _categoryFilter);
                         header.Children.Add(new TextBlock
                         {
                             Text = "Система схваток",
@@ -245,7 +245,7 @@ public partial class NationalMultiView : UserControl
                             VerticalAlignment = VerticalAlignment.Center,
                             Margin = new Thickness(0.0, 0.0, 8.0, 8.0)
                         });
-                        modeRow.Children.Add(MasWrestlingChrome.Segment("Вручную", "Сетка схваток", placeUi == "manual", delegate
+                        modeRow.Children.Add(MasWrestlingChrome.Segment("Вручную", "Сетка схваток", placeMode == "manual", delegate
                         {
                             SetNmMode(discipline.Id, bracket: false);
                         }, delegate
@@ -256,14 +256,14 @@ public partial class NationalMultiView : UserControl
                         {
                             modeRow.Children.Add(Action("Очистить сетку", delegate
                             {
-                                ClearNmBracket(discipline.Id, placeUi);
+                                ClearNmBracket(discipline.Id, placeMode);
                             }, false, true, false, new Thickness(8.0, 0.0, 0.0, 0.0)));
                         }
 
                         header.Children.Add(modeRow);
                         header.Children.Add(new TextBlock
                         {
-                            Text = ((placeUi == "bracket") ? ((bracket == null) ? "Постройте сетку — места заполнятся по результатам схваток." : "Места заполняются по результатам схваток, ручной ввод закрыт.") : ((bracket == null) ? "Места вводятся в таблице ниже." : "Места вводятся в таблице ниже. Сетка с результатами сохранена — её можно вернуть.")),
+                            Text = ((placeMode == "bracket") ? ((bracket == null) ? "Постройте сетку — места заполнятся по результатам схваток." : "Места заполняются по результатам схваток, ручной ввод закрыт.") : ((bracket == null) ? "Места вводятся в таблице ниже." : "Места вводятся в таблице ниже. Сетка с результатами сохранена — её можно вернуть.")),
                             Foreground = Brush("#64748B"),
                             TextWrapping = TextWrapping.Wrap,
                             Margin = new Thickness(0.0, 4.0, 0.0, 0.0)
@@ -294,7 +294,7 @@ public partial class NationalMultiView : UserControl
                     rows = rows.Where((NmParticipant person) => person.CategoryId == _categoryFilter).ToList();
                 }
 
-                if (isPlace && placeUi == "bracket" && _categoryFilter != "")
+                if (isPlace && placeMode == "bracket" && _categoryFilter != "")
                 {
                     Body.Children.Add(Card("Сетка схваток", NmBracketBody(discipline.Id, bracket, rows), null));
                 }

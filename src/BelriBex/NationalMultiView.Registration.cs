@@ -94,11 +94,11 @@ public partial class NationalMultiView : UserControl
         }
 
         var settings = store.NmSettings(tournament.Id);
-        var reestrContent = new StackPanel();
+        var registryContent = new StackPanel();
         if (!string.IsNullOrWhiteSpace(settings.Venue) || !string.IsNullOrWhiteSpace(settings.PublicInfo))
         {
             var infoLine = string.Join(" · ", new[] { settings.Venue, settings.PublicInfo }.Where(item => !string.IsNullOrWhiteSpace(item)));
-            reestrContent.Children.Add(new TextBlock
+            registryContent.Children.Add(new TextBlock
             {
                 Text = infoLine,
                 TextWrapping = TextWrapping.Wrap,
@@ -106,7 +106,7 @@ public partial class NationalMultiView : UserControl
                 Margin = new Thickness(0, 0, 0, 10),
             });
         }
-        reestrContent.Children.Add(categoryTabs);
+        registryContent.Children.Add(categoryTabs);
 
         var teamBar = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
         teamBar.Children.Add(new TextBlock
@@ -143,7 +143,7 @@ public partial class NationalMultiView : UserControl
             teamBar.Children.Add(Action("Жеребьёвка по школам", () => SchoolDraw(people, athletes, drawScope, drawPerEvent), margin: new Thickness(0, 0, 8, 8)));
         if (!_archived)
             teamBar.Children.Add(Action("Очистить жеребьёвку", () => ClearDraw(people, athletes), danger: true, margin: new Thickness(0, 0, 8, 8)));
-        reestrContent.Children.Add(teamBar);
+        registryContent.Children.Add(teamBar);
 
         var drawRow = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
         drawRow.Children.Add(new TextBlock { Text = "Режим жеребьёвки", FontWeight = FontWeights.Bold, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 8) });
@@ -174,8 +174,8 @@ public partial class NationalMultiView : UserControl
             };
         }
         drawRow.Children.Add(perEventBox);
-        reestrContent.Children.Add(drawRow);
-        reestrContent.Children.Add(AthleteTable(athletes, people, disciplines, teams, categories));
-        Body.Children.Add(Card("Участники", reestrContent, null, null));
+        registryContent.Children.Add(drawRow);
+        registryContent.Children.Add(AthleteTable(athletes, people, disciplines, teams, categories));
+        Body.Children.Add(Card("Участники", registryContent, null, null));
     }
 }

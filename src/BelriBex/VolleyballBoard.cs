@@ -71,7 +71,7 @@ internal static partial class VolleyballBoard
         var dock = new DockPanel { Margin = new Thickness(0, 0, 0, 16) };
         if (showSettings)
         {
-            var settings = new Button { Content = "Настройки табло", Margin = new Thickness(12, 0, 0, 0), Padding = new Thickness(14, 8, 14, 8), FontWeight = FontWeights.Bold, Foreground = Brush("#0F172A"), Background = Brushes.White, BorderBrush = Brush("#E5E7EB"), BorderThickness = new Thickness(1), Cursor = System.Windows.Input.Cursors.Hand, VerticalAlignment = VerticalAlignment.Center };
+            var settings = new Button { Content = "Настройки табло", Margin = new Thickness(12, 0, 0, 0), Padding = new Thickness(14, 8, 14, 8), FontWeight = FontWeights.Bold, Foreground = Ink, Background = Brushes.White, BorderBrush = Line, BorderThickness = new Thickness(1), Cursor = System.Windows.Input.Cursors.Hand, VerticalAlignment = VerticalAlignment.Center };
             settings.Click += (_, _) => openSettings();
             settings.Template = OutlineTemplate();
             DockPanel.SetDock(settings, Dock.Right);
