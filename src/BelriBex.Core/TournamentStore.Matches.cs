@@ -145,8 +145,12 @@ public sealed partial class TournamentStore : IDisposable
     {
         var teams = new List<Team>();
         using var command = _connection.CreateCommand();
-        command.CommandText =
-            "SELECT id, tournament_id, name, seed, roster\n" + "FROM teams\n" + "WHERE tournament_id = $id\n" + "ORDER BY seed;";
+        command.CommandText = """
+            SELECT id, tournament_id, name, seed, roster
+            FROM teams
+            WHERE tournament_id = $id
+            ORDER BY seed;
+            """;
         command.Parameters.AddWithValue("$id", tournamentId);
         using var reader = command.ExecuteReader();
         while (reader.Read())
@@ -473,7 +477,10 @@ public sealed partial class TournamentStore : IDisposable
             using var transaction = _connection.BeginTransaction();
             using var command = _connection.CreateCommand();
             command.Transaction = transaction;
-            command.CommandText = "INSERT INTO mw_categories (id, tournament_id, name, sort_order)\r\nVALUES ($id, $tournament, $name, $sort);";
+            command.CommandText = """
+                INSERT INTO mw_categories (id, tournament_id, name, sort_order)
+                VALUES ($id, $tournament, $name, $sort);
+                """;
             command.Parameters.AddWithValue("$id", identifier);
             command.Parameters.AddWithValue("$tournament", tournamentId);
             command.Parameters.AddWithValue("$name", name);
